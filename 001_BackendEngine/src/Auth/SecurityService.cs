@@ -1,0 +1,136 @@
+using System.Collections.Concurrent;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Configuration;
+using MQTTnet;
+using MQTTnet.AspNetCore;
+using MQTTnet.Server;
+using Shared.Database;
+using Shared.Tools;
+
+namespace Backend.Engine.Auth
+{
+    public class SecurityService : BackgroundService
+    {
+        private readonly MqttServer _mqttServer = default!;
+
+        // Create tracking Dictionary: Tracks attempts and lockout status by IP adress
+        private readonly ConcurrentDictionary<string, AttemptInfo> _ipFailures  = new();
+
+        // Set defaults
+        private TimeSpan _userTimeWindow = TimeSpan.FromMinutes(5);
+        private int _userMaxAttepts = 5;
+        private TimeSpan _userLockoutDuration = TimeSpan.FromMinutes(30);
+
+        public SecurityService() {
+            
+        }
+
+        public SecurityService(MqttServer mqttServer) : this()
+        {
+            _mqttServer = mqttServer ?? throw new ArgumentNullException(nameof(mqttServer));
+        }
+
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        {   
+            // Wait for MQTT server to start
+            while (!_mqttServer.IsStarted)
+            {
+                await Task.Delay(500, stoppingToken);
+            }
+
+            _mqttServer.InterceptingPublishAsync += HandleMqttMessage;       
+            
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                await Task.Delay(10000, stoppingToken);
+            }
+        }
+
+        public bool IsUserLockedOut(string ip)
+        {
+            if (!_ipFailures.TryGetValue(ip, out var info))
+            {
+                return false;
+            }
+            
+            if (info.LockoutUntil.HasValue && info.LockoutUntil.Value > DateTime.UtcNow)
+            {
+                return true;
+            }
+
+            if (info.LockoutUntil.HasValue)
+            {
+                info.LockoutUntil = null;
+            }
+
+            return false;
+        }
+        public void UserRegisterFailure(string ip)
+        {
+            var info = _ipFailures.GetOrAdd(ip, _ => new AttemptInfo());
+            var now = DateTime.UtcNow;
+
+            lock (info.FailTimestamps)
+            {
+                // Clear Stale attempts
+                info.FailTimestamps.RemoveAll(ts => now - ts > _userTimeWindow);
+                
+                // Insert new failed attempt
+                info.FailTimestamps.Add(now);
+
+                // Trigger lockout
+                if (info.FailTimestamps.Count >= _userMaxAttepts)
+                {
+                    info.LockoutUntil = now + _userLockoutDuration;
+                    info.FailTimestamps.Clear();
+
+                    Console.WriteLine($"[SECURITY] IP {ip} locked out until {info.LockoutUntil}");
+                }
+            }            
+        }
+        
+        public void UserRegisterSuccess(string ip)
+        {
+            _ipFailures.TryRemove(ip, out _);
+        }
+
+        private Task HandleMqttMessage(InterceptingPublishEventArgs eventArgs)
+        {   
+            var topic = eventArgs.ApplicationMessage.Topic;
+            
+            var payload = Conversion.PaylodToString(eventArgs.ApplicationMessage.Payload);
+            
+            switch (topic)
+            {
+                case "Users/LockoutTimer":
+                    _userLockoutDuration = TimeSpan.Parse(payload);
+                    break;
+
+                case "Users/TimeWindow":
+                    _userTimeWindow = TimeSpan.Parse(payload);
+                    break;
+                
+                case "Users/LoginAttempts":
+                    _userMaxAttepts = int.Parse(payload);
+                    break;
+                default:
+                    break;
+            }
+
+             return Task.CompletedTask;
+        }
+
+        // --- Private Classes ---
+        private class AttemptInfo
+        {
+            public DateTime? LockoutUntil { get; set; }
+
+            public List<DateTime> FailTimestamps  { get; } = new();
+        }
+
+
+    }
+
+}
