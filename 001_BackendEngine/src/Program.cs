@@ -5,13 +5,13 @@ using Backend.Engine.Auth;
 using Backend.Engine.Logging;
 using Backend.Engine.Platform.Factory;
 using Backend.Engine.Platform.FunctionFdc;
-using BacnetDriver;
+// using BacnetDriver; // back with issue 7 (BACnet export)
 using Backend.Engine.Sys;
 using Backend.Engine.Websocket;
 using Backend.Engine.Api.SendGrid;
 using Backend.Engine.Platform.Cloud.Reports;
 using Shared.Database;
-using Modbus;
+// using Modbus; // back with issue 6 (Modbus drivers)
 using MQTTnet.AspNetCore;
 using Microsoft.AspNetCore.Connections;
 using Backend.Engine.Mqtt;
@@ -80,10 +80,6 @@ public class Program
     builder.Services.AddSingleton<SysStatusService>();
     builder.Services.AddHostedService(provider => provider.GetRequiredService<SysStatusService>());
 
-    // Start sys config service
-    builder.Services.AddSingleton<SysConfigService>();
-    builder.Services.AddHostedService(provider => provider.GetRequiredService<SysConfigService>());
-
     // Start save service
     // This is a background service that ensures all data is saved to the database properly.
     builder.Services.AddSingleton<SaveService>();
@@ -97,8 +93,9 @@ public class Program
     builder.Services.AddSingleton<SendGridService>();
 
     // ! REPORT SCHEDULER - Daily/Weekly/Monthly automated report emails
-    builder.Services.AddSingleton<ReportSchedulerService>();
-    builder.Services.AddHostedService(provider => provider.GetRequiredService<ReportSchedulerService>());
+    // Back with issue 3 (Cloud reports):
+    // builder.Services.AddSingleton<ReportSchedulerService>();
+    // builder.Services.AddHostedService(provider => provider.GetRequiredService<ReportSchedulerService>());
 
 
 
@@ -184,11 +181,13 @@ public class Program
     }
 
     // ! DRIVERS
-    builder.Services.AddSingleton<BacnetExport>();
-    builder.Services.AddHostedService(provider => provider.GetRequiredService<BacnetExport>());
+    // Back with issue 7 (BACnet export):
+    // builder.Services.AddSingleton<BacnetExport>();
+    // builder.Services.AddHostedService(provider => provider.GetRequiredService<BacnetExport>());
 
-    builder.Services.AddSingleton<ModbusTcpExport>();
-    builder.Services.AddHostedService(provider => provider.GetRequiredService<ModbusTcpExport>());
+    // Back with issue 6 (Modbus drivers):
+    // builder.Services.AddSingleton<ModbusTcpExport>();
+    // builder.Services.AddHostedService(provider => provider.GetRequiredService<ModbusTcpExport>());
 
 
 
@@ -196,12 +195,13 @@ public class Program
     // Fire Damper Central Function
     if (configDir.EndsWith("FireDamperCentral"))
     {
+      // Back with issue 4 (FireDamperCentral function):
       // Initialize the test report service as a singleton
-      builder.Services.AddSingleton<FdcTestReportService>();
+      // builder.Services.AddSingleton<FdcTestReportService>();
 
       // Initialize HardwareFunctionFdc as a singleton (needed by controllers)
-      builder.Services.AddSingleton<HardwareFunctionFdc>();
-      builder.Services.AddHostedService(provider => provider.GetRequiredService<HardwareFunctionFdc>());
+      // builder.Services.AddSingleton<HardwareFunctionFdc>();
+      // builder.Services.AddHostedService(provider => provider.GetRequiredService<HardwareFunctionFdc>());
 
     }
 

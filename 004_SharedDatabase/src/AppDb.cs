@@ -119,6 +119,45 @@ namespace Shared.Database
 
         private void InitializeAlarmMetadataTables()
         {
+            lock (_dbLock)
+            {
+                using var command = new SqliteCommand(@"
+                    CREATE TABLE IF NOT EXISTS AlarmSourceState (
+                        SourceTopic TEXT PRIMARY KEY,
+                        LastPayload TEXT,
+                        LastUpdatedAt DATETIME
+                    );
+                    CREATE TABLE IF NOT EXISTS Alarms (
+                        AlarmId TEXT PRIMARY KEY,
+                        SourceTopic TEXT NOT NULL,
+                        SourceType TEXT NOT NULL,
+                        DeviceId INTEGER,
+                        ZoneId INTEGER,
+                        DeviceLabel TEXT NOT NULL,
+                        SourceLabel TEXT NOT NULL,
+                        MessageText TEXT NOT NULL,
+                        Severity TEXT NOT NULL,
+                        IsActive INTEGER NOT NULL,
+                        IsAcknowledged INTEGER NOT NULL,
+                        TriggeredAt DATETIME NOT NULL,
+                        LastSeenAt DATETIME NOT NULL,
+                        ClearedAt DATETIME,
+                        AcknowledgedAt DATETIME,
+                        AcknowledgedBy TEXT,
+                        AckComment TEXT,
+                        TriggerValue TEXT,
+                        ClearValue TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS AlarmComments (
+                        CommentId TEXT PRIMARY KEY,
+                        AlarmId TEXT,
+                        SourceTopic TEXT NOT NULL,
+                        CommentText TEXT NOT NULL,
+                        CreatedAt DATETIME NOT NULL,
+                        CreatedBy TEXT NOT NULL
+                    );", _memoryConnection);
+                command.ExecuteNonQuery();
+            }
         }
 
         /// <summary>

@@ -159,9 +159,9 @@ public class SaveService : BackgroundService
     /// </summary>
     private void SetSaveInterval(int newInterval)
     {
-        // Interval changes that arrive before the first timed save completes are ignored without a
-        // message.
-        if (_isStartingUp) return;
+        // Interval changes republished while the app starts are ignored without a message; once the
+        // retained topics are back (AppDb.AppStarted), a change applies.
+        if (_isStartingUp && !_appDb.AppStarted) return;
         lock (_intervalLock)
         {
             // Both bounds are inclusive. The stored interval is left unchanged when the value is

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Hosting;
 using MQTTnet.Server;
 using Shared.Tools;
+using Shared.Database;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

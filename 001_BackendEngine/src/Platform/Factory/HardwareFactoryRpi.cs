@@ -10,7 +10,6 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using MQTTnet.Server;
 using MQTTnet.Protocol;
-using Shared.Json;
 using System.Threading.Tasks;
 
 namespace Backend.Engine.Platform.Factory;

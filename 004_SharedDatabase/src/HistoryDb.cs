@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Threading;
 
-namespace Backend.Engine.Database
+namespace Shared.Database
 {
     public class HistoryDb : IDisposable
     {
