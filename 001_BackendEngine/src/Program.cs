@@ -15,6 +15,7 @@ using Shared.Database;
 using MQTTnet.AspNetCore;
 using Microsoft.AspNetCore.Connections;
 using Backend.Engine.Mqtt;
+using Backend.Engine.Platform.CertGen;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.Identity.Web;
@@ -88,6 +89,10 @@ public class Program
     // Start security service
     builder.Services.AddSingleton<SecurityService>();
     builder.Services.AddHostedService(provider => provider.GetRequiredService<SecurityService>());
+
+    // ! DEVICE REGISTRATION - serials and certificates for POST /register
+    builder.Services.AddSingleton<ISerialGenerator, SerialGenerator>();
+    builder.Services.AddSingleton<ICertificateSigner>(new CertificateSigner(configDir));
 
     // ! SENDGRID
     builder.Services.AddSingleton<SendGridService>();

@@ -664,6 +664,23 @@ namespace Shared.Database
             QueueNonQuery("DELETE FROM Sessions WHERE Jti = @Jti;", parameters);
         }
 
+        /// <summary>
+        /// Adds one to a named counter and returns the new value; the first call gives 1.
+        /// </summary>
+        public long IncrementCounter(string name)
+        {
+            lock (_dbLock)
+            {
+                using var cmd = new SqliteCommand(@"
+    CREATE TABLE IF NOT EXISTS Counters (Name TEXT PRIMARY KEY, Value INTEGER NOT NULL);
+    INSERT INTO Counters (Name, Value) VALUES (@Name, 1)
+    ON CONFLICT(Name) DO UPDATE SET Value = Value + 1
+    RETURNING Value;", _memoryConnection);
+                cmd.Parameters.AddWithValue("@Name", name);
+                return Convert.ToInt64(cmd.ExecuteScalar());
+            }
+        }
+
         #region Entra User & Domain Methods
 
         public class DomainInfo
