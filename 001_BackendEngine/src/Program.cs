@@ -5,7 +5,7 @@ using Backend.Engine.Auth;
 using Backend.Engine.Logging;
 using Backend.Engine.Platform.Factory;
 using Backend.Engine.Platform.FunctionFdc;
-// using BacnetDriver; // back with issue 7 (BACnet export)
+using BacnetDriver;
 using Backend.Engine.Sys;
 using Backend.Engine.Websocket;
 using Backend.Engine.Api.SendGrid;
@@ -186,9 +186,8 @@ public class Program
     }
 
     // ! DRIVERS
-    // Back with issue 7 (BACnet export):
-    // builder.Services.AddSingleton<BacnetExport>();
-    // builder.Services.AddHostedService(provider => provider.GetRequiredService<BacnetExport>());
+    builder.Services.AddSingleton<BacnetExport>();
+    builder.Services.AddHostedService(provider => provider.GetRequiredService<BacnetExport>());
 
     // Back with issue 6 (Modbus drivers):
     // builder.Services.AddSingleton<ModbusTcpExport>();
