@@ -16,6 +16,16 @@ if [ ! -f "$out/Apps/$app/app.db" ]; then
 fi
 printf '{\n    "defaultApp": "%s"\n}\n' "$app" > "$out/Apps/config.json"
 export APP_PATH="$out/Apps/$app"
+if [ ! -e /dev/ttyAMA4 ]; then
+  # No board here: the stand-in board (GPIO) and the stand-in RS-485 device serve, unless set.
+  export HARDWARE_STANDIN=${HARDWARE_STANDIN:-1}
+  if [ -z "${MODBUS_RTU_PORT:-}" ]; then
+    export MODBUS_RTU_PORT="$out/ttyRTU"
+    [ -f "$out/rtu-registers.json" ] || echo '{"42": 107, "43": 2150}' > "$out/rtu-registers.json"
+    python3 "$here/stubs/ModbusRtuDevice/rtu_device.py" "$MODBUS_RTU_PORT" "$out/rtu-registers.json" &
+    while [ ! -e "$MODBUS_RTU_PORT" ]; do sleep 0.1; done
+  fi
+fi
 if [ "$app" = Cloud ]; then
   # Entra ID sign-in: the AzureAd section, unless set already.
   export AzureAd__Instance=${AzureAd__Instance:-https://127.0.0.1:5050/}

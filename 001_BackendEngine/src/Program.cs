@@ -11,7 +11,7 @@ using Backend.Engine.Websocket;
 using Backend.Engine.Api.SendGrid;
 using Backend.Engine.Platform.Cloud.Reports;
 using Shared.Database;
-// using Modbus; // back with issue 6 (Modbus drivers)
+using Modbus;
 using MQTTnet.AspNetCore;
 using Microsoft.AspNetCore.Connections;
 using Backend.Engine.Mqtt;
@@ -189,9 +189,11 @@ public class Program
     builder.Services.AddSingleton<BacnetExport>();
     builder.Services.AddHostedService(provider => provider.GetRequiredService<BacnetExport>());
 
-    // Back with issue 6 (Modbus drivers):
-    // builder.Services.AddSingleton<ModbusTcpExport>();
-    // builder.Services.AddHostedService(provider => provider.GetRequiredService<ModbusTcpExport>());
+    builder.Services.AddSingleton<ModbusTcpExport>();
+    builder.Services.AddHostedService(provider => provider.GetRequiredService<ModbusTcpExport>());
+
+    builder.Services.AddSingleton<ModbusRtuImport>();
+    builder.Services.AddHostedService(provider => provider.GetRequiredService<ModbusRtuImport>());
 
 
 

@@ -37,7 +37,7 @@ namespace Modbus
 
             Console.WriteLine("[ModbusRtuImport] Starting...");
 
-            _gpioController = new GpioController();
+            _gpioController = StandInBoard.StandInGpioDriver.Enabled ? new GpioController(new StandInBoard.StandInGpioDriver()) : new GpioController();
             // The pin starts as an output before any read, because the loop drives it high to
             // transmit and low to receive.
             _gpioController.OpenPin(TX_ENABLE_PIN, PinMode.Output);
@@ -48,7 +48,7 @@ namespace Modbus
             _modbusClient.BaudRate = 9600;
             _modbusClient.Parity = Parity.None;
             _modbusClient.StopBits = StopBits.One;
-            _modbusClient.Connect("/dev/ttyAMA4");
+            _modbusClient.Connect(Environment.GetEnvironmentVariable("MODBUS_RTU_PORT") ?? "/dev/ttyAMA4");
         }
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -28,6 +28,10 @@ public sealed class ProgramHost : IAsyncDisposable
     private readonly StringBuilder _log = new();
     private Process? _process;
     private readonly List<IMqttClient> _clients = new();
+    private Process? _rtuDevice;
+
+    /// <summary>The stand-in RS-485 device's register values, as JSON.</summary>
+    public string RtuRegisters => Path.Combine(AppsDir, "rtu-registers.json");
 
     public string Log { get { lock (_log) return _log.ToString(); } }
 
@@ -50,6 +54,9 @@ public sealed class ProgramHost : IAsyncDisposable
             BaseAddress = new Uri($"http://127.0.0.1:{HttpPort}")
         };
         Environment["APP_PATH"] = AppDir;
+        Environment["HARDWARE_STANDIN"] = "1";
+        Environment["MODBUS_RTU_PORT"] = Path.Combine(AppsDir, "ttyRTU");
+        File.WriteAllText(RtuRegisters, "{\"42\": 107, \"43\": 2150}");
     }
 
     public static void Sql(SqliteConnection db, string sql, params (string Name, object Value)[] parameters)
@@ -79,6 +86,12 @@ public sealed class ProgramHost : IAsyncDisposable
             RedirectStandardInput = true
         };
         lock (_log) _log.Clear();
+        if (_rtuDevice is null)
+        {
+            File.Delete(Environment["MODBUS_RTU_PORT"]);
+            _rtuDevice = Process.Start("python3", new[] { Path.Combine(RepoRoot, "stubs", "ModbusRtuDevice", "rtu_device.py"), Environment["MODBUS_RTU_PORT"], RtuRegisters });
+            while (!File.Exists(Environment["MODBUS_RTU_PORT"])) await Task.Delay(50);
+        }
         foreach (var (key, value) in Environment) start.Environment[key] = value;
         if (App == "Cloud")
         {
@@ -167,9 +180,16 @@ public sealed class ProgramHost : IAsyncDisposable
             .WithTopic(topic).WithPayload(payload).WithRetainFlag(retain).Build());
     }
 
+    public void StopRtuDevice()
+    {
+        _rtuDevice?.Kill();
+        _rtuDevice?.WaitForExit();
+    }
+
     public async ValueTask DisposeAsync()
     {
         await StopAsync();
+        StopRtuDevice();
         Http.Dispose();
     }
 
