@@ -30,7 +30,9 @@ public class EngineTests : IAsyncLifetime
         var client = await _host.ConnectMqttAsync(token);
         await ProgramHost.PublishAsync(client, "Test/Kept", "42", retain: true);
         await ProgramHost.PublishAsync(client, "Test/Gone", "x", retain: true);
+        await SavedAsync(client, "Test/Gone,Test/Kept");
         await ProgramHost.PublishAsync(client, "Test/Gone", "", retain: true);
+        await SavedAsync(client, "Test/Kept");
         await client.DisconnectAsync();
 
         await _host.StopAsync();
@@ -191,6 +193,18 @@ public class EngineTests : IAsyncLifetime
         var me = await _host.Http.GetFromJsonAsync<JsonElement>("/api/auth/entra/debug/me");
         Assert.Equal("local", me.GetProperty("authType").GetString());
         Assert.Equal("admin", me.GetProperty("userId").GetString());
+    }
+
+    /// <summary>Saves until app.db holds these Test/ topics: writes reach it through AppDb's queue.</summary>
+    private async Task SavedAsync(MQTTnet.IMqttClient client, string topics)
+    {
+        const string sql = "SELECT group_concat(Topic) FROM (SELECT Topic FROM Mqtt WHERE Topic LIKE 'Test/%' ORDER BY Topic);";
+        for (int i = 0; i < 50 && _host.QueryAppDb(sql) != topics; i++)
+        {
+            await ProgramHost.PublishAsync(client, "App/Save", "1");
+            await Task.Delay(200);
+        }
+        Assert.Equal(topics, _host.QueryAppDb(sql));
     }
 
     private Task<HttpResponseMessage> LoginResponseAsync() =>
