@@ -98,9 +98,8 @@ public class Program
     builder.Services.AddSingleton<SendGridService>();
 
     // ! REPORT SCHEDULER - Daily/Weekly/Monthly automated report emails
-    // Back with issue 3 (Cloud reports):
-    // builder.Services.AddSingleton<ReportSchedulerService>();
-    // builder.Services.AddHostedService(provider => provider.GetRequiredService<ReportSchedulerService>());
+    builder.Services.AddSingleton<ReportSchedulerService>();
+    builder.Services.AddHostedService(provider => provider.GetRequiredService<ReportSchedulerService>());
 
 
 

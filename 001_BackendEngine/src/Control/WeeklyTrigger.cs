@@ -12,6 +12,7 @@ namespace Backend.Engine.Control
         private List<DayOfWeek> _days = new List<DayOfWeek>();
         private TimeSpan _timeOfDay;
         private int _weeksInterval = 1;
+        private DateTime _startWeek;
         private Action _onTrigger;
         private bool _isRunning = false; // Prevents overlapping executions
 
@@ -44,6 +45,7 @@ namespace Backend.Engine.Control
                 _days = dayArray.OrderBy(d => d).ToList();
                 _timeOfDay = timeOfDay;
                 _weeksInterval = weeksInterval;
+                _startWeek = StartOfWeek(DateTime.Now);
 
                 // Sanity check configuration values on startup
                 Console.WriteLine($"Days: {_days.Count} Time: {_timeOfDay} Weeks: {_weeksInterval}");
@@ -84,29 +86,19 @@ namespace Backend.Engine.Control
         private DateTime CalculateNextRun()
         {
             DateTime now = DateTime.Now;
-            var candidates = new List<DateTime>(); // Collect all valid matches across intervals
+            DateTime bestCandidate = default;
 
-            for (int intervalOffset = 0; intervalOffset < _weeksInterval; intervalOffset++)
+            // The first scheduled day still to come in a week that is a whole number of intervals
+            // after the week Start was called in (weeks start on Monday).
+            for (int dayOffset = 0; dayOffset < 7 * (_weeksInterval + 1) && bestCandidate == default; dayOffset++)
             {
-                DateTime startOfWeek = now.Date.AddDays(intervalOffset * 7);
-
-                foreach (var day in _days)
+                DateTime candidate = now.Date.AddDays(dayOffset).Add(_timeOfDay);
+                int weeksFromStart = (int)Math.Round((StartOfWeek(candidate) - _startWeek).TotalDays / 7);
+                if (candidate > now && _days.Contains(candidate.DayOfWeek) && weeksFromStart % _weeksInterval == 0)
                 {
-                    // Determine how many days away from anchor point matched target weekday is
-                    int daysUntil = ((int)day - (int)now.DayOfWeek + 7) % 7;
-                    DateTime projectedDate = startOfWeek.AddDays(daysUntil);
-                    DateTime candidate = projectedDate.Add(_timeOfDay);
-
-                    // In the current week only register times that are still in the future
-                    if (candidate > now || intervalOffset > 0)
-                    {
-                        candidates.Add(candidate);
-                    }
+                    bestCandidate = candidate;
                 }
             }
-
-            // The absolute immediate upcoming match across all valid offset sets
-            DateTime bestCandidate = candidates.OrderBy(dt => dt).FirstOrDefault();
 
             if (bestCandidate == default)
             {
@@ -117,6 +109,8 @@ namespace Backend.Engine.Control
             Console.WriteLine($"[Trigger] NextRun calculated: {bestCandidate:yyyy-MM-dd HH:mm:ss}");
             return bestCandidate;
         }
+
+        private static DateTime StartOfWeek(DateTime time) => time.Date.AddDays(-(((int)time.DayOfWeek + 6) % 7));
 
         private void RunJobAndReschedule()
         {

@@ -47,6 +47,7 @@ public class SendGridService
             };
             // Sends requests to SendGrid's EU regional endpoint instead of the global one.
             options.SetDataResidency("eu");
+            options.Host = Environment.GetEnvironmentVariable("SENDGRID_HOST") ?? options.Host;
 
             var client = new SendGridClient(options);
 

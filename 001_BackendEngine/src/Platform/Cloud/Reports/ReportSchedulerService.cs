@@ -29,7 +29,8 @@ public class ReportSchedulerService : BackgroundService
         _mqttServer = mqttServer;
         
         string appPath = Environment.GetEnvironmentVariable("APP_PATH") ?? "Apps/Cloud";
-        _dbPath = Path.Combine(appPath, "app.db");
+        // A file of its own: AppDb keeps app.db in memory and writes its copy over the file on save.
+        _dbPath = Path.Combine(appPath, "reports.db");
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
