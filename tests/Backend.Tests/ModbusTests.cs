@@ -68,7 +68,12 @@ public class ModbusTests : IAsyncLifetime
         }, "the RTU values");
 
         File.WriteAllText(_host.RtuRegisters, "{\"42\": 108, \"43\": 1999}");
-        await _host.WaitForAsync(() => { lock (received) return received.GetValueOrDefault("ModbusRtuImport/Device1/Out") == "20.0 ℃"; }, "the new temperature");
+        await _host.WaitForAsync(() =>
+        {
+            lock (received)
+                return received.GetValueOrDefault("ModbusRtuImport/Device1/Out") == "20.0 ℃"
+                    && received.GetValueOrDefault("ModbusRtuImport/Device1/Firmware") == "108";
+        }, "the new values");
 
         _host.StopRtuDevice();
         await Task.Delay(2500);
