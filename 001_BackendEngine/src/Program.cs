@@ -200,13 +200,12 @@ public class Program
     // Fire Damper Central Function
     if (configDir.EndsWith("FireDamperCentral"))
     {
-      // Back with issue 4 (FireDamperCentral function):
       // Initialize the test report service as a singleton
-      // builder.Services.AddSingleton<FdcTestReportService>();
+      builder.Services.AddSingleton<FdcTestReportService>();
 
       // Initialize HardwareFunctionFdc as a singleton (needed by controllers)
-      // builder.Services.AddSingleton<HardwareFunctionFdc>();
-      // builder.Services.AddHostedService(provider => provider.GetRequiredService<HardwareFunctionFdc>());
+      builder.Services.AddSingleton<HardwareFunctionFdc>();
+      builder.Services.AddHostedService(provider => provider.GetRequiredService<HardwareFunctionFdc>());
 
     }
 

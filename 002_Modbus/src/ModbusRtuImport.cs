@@ -37,7 +37,7 @@ namespace Modbus
 
             Console.WriteLine("[ModbusRtuImport] Starting...");
 
-            _gpioController = StandInBoard.StandInGpioDriver.Enabled ? new GpioController(new StandInBoard.StandInGpioDriver()) : new GpioController();
+            _gpioController = StandInBoard.Board.CreateGpioController();
             // The pin starts as an output before any read, because the loop drives it high to
             // transmit and low to receive.
             _gpioController.OpenPin(TX_ENABLE_PIN, PinMode.Output);

@@ -13,11 +13,20 @@ public class StandInGpioDriver : GpioDriver
 
     protected override int PinCount => 28;
 
+    internal Dictionary<int, bool> Pins()
+    {
+        lock (_pins) return _pins.ToDictionary(p => p.Key, p => p.Value.Value == PinValue.High);
+    }
+
     /// <summary>The value last written to or read from a pin; a person's view of the board.</summary>
     public PinValue this[int pin]
     {
         get { lock (_pins) return _pins.TryGetValue(pin, out var p) ? p.Value : PinValue.Low; }
-        set { lock (_pins) _pins[pin] = (_pins.TryGetValue(pin, out var p) ? p.Mode : PinMode.Input, value); }
+        set
+        {
+            lock (_pins) _pins[pin] = (_pins.TryGetValue(pin, out var p) ? p.Mode : PinMode.Input, value);
+            Board.WriteState();
+        }
     }
 
     protected override void OpenPin(int pinNumber)

@@ -14,6 +14,8 @@ using Shared.Database;
 using Shared.Tools;
 
 
+using StandInBoard;
+
 namespace Backend.Engine.Platform.FunctionFdc;
 
 public class HardwareFunctionFdc : BackgroundService
@@ -107,8 +109,8 @@ public class HardwareFunctionFdc : BackgroundService
 
             // Try to detect the platform
             var vcgencmdOutput = RunCommand("vcgencmd", "otp_dump");
-            var hardwareModel = File.Exists("/proc/device-tree/model")
-                ? await File.ReadAllTextAsync("/proc/device-tree/model", stoppingToken)
+            var hardwareModel = File.Exists(Board.ModelPath)
+                ? await File.ReadAllTextAsync(Board.ModelPath, stoppingToken)
                 : string.Empty;
             if (!hardwareModel.Contains("Raspberry Pi"))
                 return;
@@ -121,16 +123,16 @@ public class HardwareFunctionFdc : BackgroundService
             }
 
             // Init all connected peripherals
-            var gpioController = new GpioController();
+            var gpioController = Board.CreateGpioController();
             gpioController.OpenPin(LedFault, PinMode.Output);
             gpioController.OpenPin(LedHeartbeat, PinMode.Output);
 
 
-            var ds3231Device = I2cDevice.Create(new I2cConnectionSettings(I2C_BUS, Ds3231Address)); //RTC
+            var ds3231Device = Board.CreateI2cDevice(new I2cConnectionSettings(I2C_BUS, Ds3231Address)); //RTC
             var ds3231Rtc = new Ds3231(ds3231Device);
 
-            var mcp23008Device = I2cDevice.Create(new I2cConnectionSettings(I2C_BUS, Mcp23008Address)); //Digital I/O
-            _mcp = new Mcp23008(mcp23008Device, 7);
+            var mcp23008Device = Board.CreateI2cDevice(new I2cConnectionSettings(I2C_BUS, Mcp23008Address)); //Digital I/O
+            _mcp = new Mcp23008(mcp23008Device, 7, controller: gpioController);
             _mcp.Enable();
             _mcp.WriteByte(Register.IODIR, 0x3F); // GPIO0 to GPIO5 as input
 
@@ -139,6 +141,8 @@ public class HardwareFunctionFdc : BackgroundService
             mqtt.InterceptingPublishAsync += HandleMqttMessage;
 
             InitZones();
+            // The retained test schedules were republished before this handler was hooked.
+            await _testLogic.CheckSchedule();
 
             Console.WriteLine($"[FunctionFDC] started.");
             var ledHeartbeatState = false;
@@ -169,7 +173,7 @@ public class HardwareFunctionFdc : BackgroundService
 
                         SendMqttBool("IO/DI1", _di1);
                         if (_di1Function == DigitalInputFunction.SENSOR_ALARM_NC)
-                            SendMqttBool($"Zones/{_di1Zone}/DI1", _di1);
+                            SendMqttBool($"Zones/{_di1Zone}/DI1/Alarm", _di1);
                     }
 
                     var di2 = (gpioStates & 0b0000_0001) != 0;
@@ -180,7 +184,7 @@ public class HardwareFunctionFdc : BackgroundService
 
                         SendMqttBool("IO/DI2", _di2);
                         if (_di2Function == DigitalInputFunction.SENSOR_ALARM_NC)
-                            SendMqttBool($"Zones/{_di2Zone}/DI2", _di2);
+                            SendMqttBool($"Zones/{_di2Zone}/DI2/Alarm", _di2);
                     }
 
                     // Update chassis temperature if temp has changed

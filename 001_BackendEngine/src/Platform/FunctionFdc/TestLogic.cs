@@ -50,8 +50,8 @@ namespace Backend.Engine.Platform.FunctionFdc
             if (modeEnabled == "1")
             {
 
-                string ioDo1Function = _db.Get("IO/DO1/Function");
-                string ioDo1Zone = _db.Get("IO/DO1/Zone");
+                string ioDo1Function = _db.Get("IO/DO1Function");
+                string ioDo1Zone = _db.Get("IO/DO1Zone");
 
                 if (ioDo1Function.Equals("4") || ioDo1Function.Equals("5")) // Fireplace and General Alarm
                 {
@@ -59,13 +59,13 @@ namespace Backend.Engine.Platform.FunctionFdc
                     {
                         // trigger local
                         Console.WriteLine("Triggering local DO1 in zone " + zone + ".");
-                        _mqttServer.InjectApplicationMessage("IO/DO1", "true", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                        _mqttServer.InjectApplicationMessage("IO/DO1", "true", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
                         resetDo1 = true;
                     }
                 }
 
-                string ioDo2Function = _db.Get("IO/DO2/Function");
-                string ioDo2Zone = _db.Get("IO/DO2/Zone");
+                string ioDo2Function = _db.Get("IO/DO2Function");
+                string ioDo2Zone = _db.Get("IO/DO2Zone");
 
                 if (ioDo2Function.Equals("4") || ioDo2Function.Equals("5")) // Fireplace or General Alarm
                 {
@@ -73,7 +73,7 @@ namespace Backend.Engine.Platform.FunctionFdc
                     {
                         // trigger local
                         Console.WriteLine("Triggering local DO2 in zone " + zone + ".");
-                        _mqttServer.InjectApplicationMessage("IO/DO2", "true", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                        _mqttServer.InjectApplicationMessage("IO/DO2", "true", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
                         resetDo2 = true;
                     }
                 }
@@ -101,7 +101,7 @@ namespace Backend.Engine.Platform.FunctionFdc
             // stop AHUs
             Console.WriteLine("AHUs stopped for zone " + zone + ". Closing dampers.");
 
-            _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestStatus", "3", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+            _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestStatus", "3", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
 
             // trigger each actuator
             Dictionary<string, string> allZonesStatus = _db.GetWithPattern("Zones/+/+/Status");
@@ -181,13 +181,13 @@ namespace Backend.Engine.Platform.FunctionFdc
             {
                 // test failed for zone, set TestStatus to 4
                 Console.WriteLine("Test for zone " + zone + " failed!");
-                _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestStatus", "4", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestStatus", "4", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
             }
             else
             {
                 // test successful for zone, set TestStatus to 1
                 Console.WriteLine("Test for zone " + zone + " completed successfully.");
-                _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestStatus", "1", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestStatus", "1", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
             }
 
 
@@ -196,19 +196,19 @@ namespace Backend.Engine.Platform.FunctionFdc
             {
                 // trigger local
                 Console.WriteLine("Resetting local DO1 in zone " + zone + ".");
-                _mqttServer.InjectApplicationMessage("IO/DO1", "false", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                _mqttServer.InjectApplicationMessage("IO/DO1", "false", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
             }
             // disable local do2
             if (resetDo2)
             {
                 // trigger local
                 Console.WriteLine("Resetting local DO2 in zone " + zone + ".");
-                _mqttServer.InjectApplicationMessage("IO/DO2", "false", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                _mqttServer.InjectApplicationMessage("IO/DO2", "false", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
             }
             // update NextTest topic with the next date
             if (_zoneTriggers.TryGetValue(zone, out var zoneTrigger))
             {
-                _mqttServer.InjectApplicationMessage("Zones/"+zone+"/NextTest", $"{zoneTrigger.NextRun.DayOfWeek.ToString()} {zoneTrigger.NextRun:dd.MM.yyyy HH:mm}", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                _mqttServer.InjectApplicationMessage("Zones/"+zone+"/NextTest", $"{zoneTrigger.NextRun.DayOfWeek.ToString()} {zoneTrigger.NextRun:dd.MM.yyyy HH:mm}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
             }
 
             // Removes the test from the ZoneTest Dictionary
@@ -217,11 +217,11 @@ namespace Backend.Engine.Platform.FunctionFdc
 
         private void UpdateProgress(string zone, double progress)
         {
-            _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestProgress", $"{Math.Round(progress)}", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: false);
+            _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestProgress", $"{Math.Round(progress)}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: false);
         }
         private void UpdateProgressText(string zone, string progressText)
         {
-            _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestProgressText", progressText, qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: false);
+            _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestProgressText", progressText, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: false);
         }
         private bool TestAborted(string zone)
         {
@@ -273,7 +273,7 @@ namespace Backend.Engine.Platform.FunctionFdc
                     int hours = GetInt(hoursRaw);
                     int minutes = GetInt(minutesRaw);
 
-                    WeeklyTrigger weeklyTrigger = new(action: () => _ = Task.Run(() => StartTest(zone)));
+                    WeeklyTrigger weeklyTrigger = new(() => _ = Task.Run(() => StartTest(zone)));
                     List<DayOfWeek> daysList = [];
                     foreach (var day in daysRaw.EnumerateArray())
                     {
@@ -283,13 +283,13 @@ namespace Backend.Engine.Platform.FunctionFdc
                     }
                     if ((weeks == 0) || (daysList.Count == 0))
                     {
-                        _mqttServer.InjectApplicationMessage("Zones/" + zone + "/NextTest", "", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                        _mqttServer.InjectApplicationMessage("Zones/" + zone + "/NextTest", "", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
                     }
                     else
                     {
                         weeklyTrigger.Start(daysList, new TimeSpan(hours, minutes, 0), weeks);
 
-                        _mqttServer.InjectApplicationMessage("Zones/" + zone + "/NextTest", $"{weeklyTrigger.NextRun.DayOfWeek.ToString()} {weeklyTrigger.NextRun:dd.MM.yyyy HH:mm}", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                        _mqttServer.InjectApplicationMessage("Zones/" + zone + "/NextTest", $"{weeklyTrigger.NextRun.DayOfWeek.ToString()} {weeklyTrigger.NextRun:dd.MM.yyyy HH:mm}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
                         _ = _zoneTriggers.TryAdd(zone, weeklyTrigger);
 
                         Console.WriteLine($"Zone:{zone} Weeks:{weeksRaw} Days:{daysRaw} Hours:{hoursRaw} Minutes:{minutesRaw}");
@@ -304,7 +304,7 @@ namespace Backend.Engine.Platform.FunctionFdc
         private void StartTest(string zone)
         {
             Console.WriteLine("Test triggered for zone " + zone);
-            _mqttServer.InjectApplicationMessage("Zones/"+zone+"/TestStatus", "2", qosLevel: MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+            _mqttServer.InjectApplicationMessage("Zones/"+zone+"/TestStatus", "2", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
 
         }
         public async ValueTask DisposeAsync() => await _cts.CancelAsync();
