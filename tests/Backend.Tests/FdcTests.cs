@@ -96,3 +96,36 @@ public class FdcTests : IAsyncLifetime
         await _host.WaitForAsync(() => _host.Log.Contains("Zone:1 Weeks:1"), "the schedule armed after the restart");
     }
 }
+
+public class FdcZoneTests : IAsyncLifetime
+{
+    private readonly ProgramHost _host = new("FireDamperCentral", ("IO/DO1Function", "2"), ("IO/DO1Zone", "1"), ("IO/DO2Function", "3"), ("IO/DO2Zone", "1"));
+
+    public async Task InitializeAsync()
+    {
+        await _host.StartAsync();
+        await _host.WaitForAsync(() => _host.Log.Contains("[FunctionFDC] started."), "the FDC start");
+    }
+
+    public Task DisposeAsync() => _host.DisposeAsync().AsTask();
+
+    [Fact]
+    public async Task Zone_status_follows_its_devices_and_drives_the_outputs_by_their_polarity()
+    {
+        var client = await _host.ConnectMqttAsync();
+        var received = await ProgramHost.CollectAsync(client, "#");
+        string Get(string topic) { lock (received) return received.GetValueOrDefault(topic, ""); }
+
+        await ProgramHost.PublishAsync(client, "Zones/1/7/Status", "1", retain: true);
+        await ProgramHost.PublishAsync(client, "Zones/1/8/Status", "3", retain: true);
+        // Active high drives DO1 on an alarm, active low drives DO2 off.
+        await _host.WaitForAsync(() => Get("Zones/1/Status") == "3" && Get("IO/DO1") == "true" && Get("IO/DO2") == "false", "the damper alarm");
+
+        await ProgramHost.PublishAsync(client, "Zones/1/7/Status", "2", retain: true);
+        await _host.WaitForAsync(() => Get("Zones/1/Status") == "4", "sensor and damper alarm");
+
+        await ProgramHost.PublishAsync(client, "Zones/1/7/Status", "1", retain: true);
+        await ProgramHost.PublishAsync(client, "Zones/1/8/Status", "1", retain: true);
+        await _host.WaitForAsync(() => Get("Zones/1/Status") == "1" && Get("IO/DO1") == "false" && Get("IO/DO2") == "true", "the zone back to OK");
+    }
+}
