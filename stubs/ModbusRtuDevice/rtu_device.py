@@ -4,7 +4,9 @@
 A small RTU slave, unit 1, on a pseudo-terminal pair: the program's port is a link to the pair's
 slave end. It answers holding-register reads (function 3) from a JSON file of register values that a
 person edits, read again on every request; any other function gets exception 1. Frames for another
-unit or with a wrong CRC get no answer, as on a real bus.
+unit or with a wrong CRC get no answer, as on a real bus. A "fault" entry in the file makes it answer
+wrongly, to try the master's checks: "crc" (a wrong CRC), "unit" (another unit's reply) or "short"
+(a reply cut off).
 
     python3 rtu_device.py LINK REGISTERS.json     e.g. rtu_device.py out/ttyRTU registers.json
 """
@@ -34,9 +36,19 @@ def answer(request, registers_path):
     start = int.from_bytes(request[2:4], "big")
     count = int.from_bytes(request[4:6], "big")
     with open(registers_path) as f:
-        registers = {int(k): int(v) for k, v in json.load(f).items()}
+        values = json.load(f)
+    fault = values.pop("fault", None)
+    registers = {int(k): int(v) for k, v in values.items()}
     data = b"".join((registers.get(start + i, 0) & 0xFFFF).to_bytes(2, "big") for i in range(count))
-    return frame(bytes([3, len(data)]) + data)
+    reply = frame(bytes([3, len(data)]) + data)
+    if fault == "crc":
+        return reply[:-1] + bytes([reply[-1] ^ 0xFF])
+    if fault == "unit":
+        body = bytes([UNIT + 1]) + reply[1:-2]
+        return body + crc16(body).to_bytes(2, "little")
+    if fault == "short":
+        return reply[:-3]
+    return reply
 
 
 def main(link, registers_path):

@@ -48,6 +48,24 @@ public class ModbusTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Rtu_replies_with_a_wrong_crc_another_unit_or_cut_short_are_not_taken()
+    {
+        var client = await _host.ConnectMqttAsync();
+        var received = await ProgramHost.CollectAsync(client, "ModbusRtuImport/Device1/Out");
+        string Out() { lock (received) return received.GetValueOrDefault("ModbusRtuImport/Device1/Out", ""); }
+        await _host.WaitForAsync(() => Out() == "21.5 ℃", "the first value");
+
+        foreach (var fault in new[] { "crc", "unit", "short" })
+        {
+            File.WriteAllText(_host.RtuRegisters, $"{{\"42\": 107, \"43\": 1999, \"fault\": \"{fault}\"}}");
+            await Task.Delay(3000);
+            Assert.Equal("21.5 ℃", Out());
+        }
+        File.WriteAllText(_host.RtuRegisters, "{\"42\": 107, \"43\": 1999}");
+        await _host.WaitForAsync(() => Out() == "20.0 ℃", "the value of a good reply");
+    }
+
+    [Fact]
     public async Task Io_settings_topics_are_logged_by_the_tcp_export()
     {
         var client = await _host.ConnectMqttAsync();
