@@ -13,6 +13,7 @@ namespace Backend.Engine.Control
         private TimeSpan _timeOfDay;
         private int _weeksInterval = 1;
         private DateTime _startWeek;
+        private DateTime _lastRun;
         private Action _onTrigger;
         private bool _isRunning = false; // Prevents overlapping executions
 
@@ -94,7 +95,8 @@ namespace Backend.Engine.Control
             {
                 DateTime candidate = now.Date.AddDays(dayOffset).Add(_timeOfDay);
                 int weeksFromStart = (int)Math.Round((StartOfWeek(candidate) - _startWeek).TotalDays / 7);
-                if (candidate > now && _days.Contains(candidate.DayOfWeek) && weeksFromStart % _weeksInterval == 0)
+                // A timer may fire a little early; the run it made is never scheduled again.
+                if (candidate > now && candidate > _lastRun && _days.Contains(candidate.DayOfWeek) && weeksFromStart % _weeksInterval == 0)
                 {
                     bestCandidate = candidate;
                 }
@@ -122,6 +124,7 @@ namespace Backend.Engine.Control
                     return;
                 }
                 _isRunning = true;
+                _lastRun = NextRun;
             }
 
             try
