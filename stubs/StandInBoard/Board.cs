@@ -11,7 +11,7 @@ namespace StandInBoard;
 
 public static class Board
 {
-    public static bool Enabled => StandInGpioDriver.Enabled;
+    public static bool Enabled => Environment.GetEnvironmentVariable("HARDWARE_STANDIN") == "1";
 
     private static readonly Lazy<StandInGpioDriver> Driver = new(() => new StandInGpioDriver());
     internal static readonly Dictionary<int, StandInI2cDevice> I2c = new();
@@ -104,8 +104,9 @@ public sealed class StandInI2cDevice : I2cDevice
 
     public override void Read(Span<byte> buffer)
     {
+        var inputs = Board.ReadInputs();
         lock (_registers)
-            for (int i = 0; i < buffer.Length; i++) buffer[i] = Get(_pointer++);
+            for (int i = 0; i < buffer.Length; i++) buffer[i] = Get(_pointer++, inputs);
     }
 
     public override void WriteByte(byte value) => Write(new[] { value });
@@ -131,9 +132,9 @@ public sealed class StandInI2cDevice : I2cDevice
         Read(readBuffer);
     }
 
-    private byte Get(byte register)
+    private byte Get(byte register, (byte Inputs, double Temperature) set)
     {
-        var (inputs, temperature) = Board.ReadInputs();
+        var (inputs, temperature) = set;
         return (ConnectionSettings.DeviceAddress, register) switch
         {
             (0x20, Gpio) => (byte)((_registers[Olat] & ~_registers[Iodir]) | (inputs & _registers[Iodir])),

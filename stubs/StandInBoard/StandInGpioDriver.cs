@@ -9,8 +9,6 @@ public class StandInGpioDriver : GpioDriver
 {
     private readonly Dictionary<int, (PinMode Mode, PinValue Value)> _pins = new();
 
-    public static bool Enabled => Environment.GetEnvironmentVariable("HARDWARE_STANDIN") == "1";
-
     protected override int PinCount => 28;
 
     internal Dictionary<int, bool> Pins()

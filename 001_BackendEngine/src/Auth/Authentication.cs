@@ -161,11 +161,19 @@ namespace Backend.Engine.Auth
             });
         }
 
+        internal const string TokenIssuer = "Solranor";
+        internal const string TokenAudience = "MQTT";
+
+        internal static Microsoft.IdentityModel.Tokens.SymmetricSecurityKey TokenKey(IConfiguration config)
+        {
+            string secret = config["JwtSecret"] ?? "REPLACE_WITH_JWT_SIGNING_SECRET_OF_AT_LEAST_32_CHARS";
+            return new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(secret));
+        }
+
         private string GenerateJwtToken(string userId, string jti)
         {
             // DO NOT expose the JWT signing key to the client frontend
-            string secret = _config["JwtSecret"] ?? "REPLACE_WITH_JWT_SIGNING_SECRET_OF_AT_LEAST_32_CHARS";
-            var key = new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(secret));
+            var key = TokenKey(_config);
             var creds = new Microsoft.IdentityModel.Tokens.SigningCredentials(key, Microsoft.IdentityModel.Tokens.SecurityAlgorithms.HmacSha256);
 
             var handler = new Microsoft.IdentityModel.JsonWebTokens.JsonWebTokenHandler();
@@ -178,8 +186,8 @@ namespace Backend.Engine.Auth
                 }),
                 Expires = DateTime.UtcNow.AddYears(1),
                 SigningCredentials = creds,
-                Issuer = "Solranor",
-                Audience = "MQTT"
+                Issuer = TokenIssuer,
+                Audience = TokenAudience
             };
 
             return handler.CreateToken(tokenDescriptor);

@@ -22,13 +22,12 @@ namespace Backend.Engine.Mqtt
         {
             _appDb = appDb;
             _mqttServer = mqttServer;
-            // Same secret, issuer and audience as Authentication.GenerateJwtToken.
-            string secret = config["JwtSecret"] ?? "REPLACE_WITH_JWT_SIGNING_SECRET_OF_AT_LEAST_32_CHARS";
+            // Same key, issuer and audience as Authentication.GenerateJwtToken.
             _tokenParameters = new TokenValidationParameters
             {
-                ValidIssuer = "Solranor",
-                ValidAudience = "MQTT",
-                IssuerSigningKey = new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(secret)),
+                ValidIssuer = Auth.Authentication.TokenIssuer,
+                ValidAudience = Auth.Authentication.TokenAudience,
+                IssuerSigningKey = Auth.Authentication.TokenKey(config),
                 ValidAlgorithms = new[] { SecurityAlgorithms.HmacSha256 }
             };
         }
