@@ -3,7 +3,7 @@
 
 A small RTU slave, unit 1, on a pseudo-terminal pair: the program's port is a link to the pair's
 slave end. It answers holding-register reads (function 3) from a JSON file of register values that a
-person edits, read again on every request; any other function gets exception 1. Frames for another
+person edits, read again on every request (while the file is half written, the values read before); any other function gets exception 1. Frames for another
 unit or with a wrong CRC get no answer, as on a real bus. A "fault" entry in the file makes it answer
 wrongly, to try the master's checks: "crc" (a wrong CRC), "unit" (another unit's reply) or "short"
 (a reply cut off).
@@ -13,6 +13,7 @@ wrongly, to try the master's checks: "crc" (a wrong CRC), "unit" (another unit's
 import json, os, sys, tty
 
 UNIT = 1
+last_values = {}
 
 
 def crc16(data):
@@ -35,8 +36,13 @@ def answer(request, registers_path):
         return frame(bytes([function | 0x80, 1]))
     start = int.from_bytes(request[2:4], "big")
     count = int.from_bytes(request[4:6], "big")
-    with open(registers_path) as f:
-        values = json.load(f)
+    global last_values
+    try:
+        with open(registers_path) as f:
+            last_values = json.load(f)
+    except ValueError:
+        pass  # the file is being written: answer from the values read before
+    values = dict(last_values)
     fault = values.pop("fault", None)
     registers = {int(k): int(v) for k, v in values.items()}
     data = b"".join((registers.get(start + i, 0) & 0xFFFF).to_bytes(2, "big") for i in range(count))
