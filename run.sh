@@ -33,4 +33,9 @@ if [ "$app" = Cloud ]; then
   export AzureAd__ClientId=${AzureAd__ClientId:-cloud-app}
 fi
 cd "$out/bin"
+if [ "${HARDWARE_STANDIN:-}" = 1 ]; then
+  # Not on the device: sudo, reboot, the system scripts and the fixed system paths are stand-ins
+  # in a private mount namespace (stubs/System), with out/ seen as /opt/Backend.
+  exec "$here/stubs/System/isolate.sh" "$out" "$out/system" dotnet Backend.Engine.dll
+fi
 exec dotnet Backend.Engine.dll

@@ -25,39 +25,59 @@ public class FdcTests : IAsyncLifetime
 
     private JsonElement State() => JsonDocument.Parse(File.ReadAllText(_state)).RootElement;
 
+    private Dictionary<string, string> _received = new();
+
+    private string Get(string topic) { lock (_received) return _received.GetValueOrDefault(topic, ""); }
+
+    /// <summary>A client that collects every topic, and its client id.</summary>
+    private async Task<(IMqttClient Client, string Me)> ConnectAsync()
+    {
+        var client = await _host.ConnectMqttAsync();
+        _received = await ProgramHost.CollectAsync(client, "#");
+        return (client, client.Options.ClientId);
+    }
+
+    /// <summary>Device Dev1 in zone 1, its damper A taking part in zone tests.</summary>
+    private static async Task DamperInZone1Async(IMqttClient client)
+    {
+        await ProgramHost.PublishAsync(client, "Zones/1/Dev1/Status", "1", retain: true);
+        await ProgramHost.PublishAsync(client, "Devices/Dev1/Settings/DmpAEn", "true", retain: true);
+    }
+
     private byte Olat() => State().GetProperty("i2c").GetProperty("0x20").TryGetProperty("0x0A", out var olat) ? olat.GetByte() : (byte)0;
 
     [Fact]
     public async Task Hardware_loop_reads_inputs_and_temperature_and_drives_outputs()
     {
-        var client = await _host.ConnectMqttAsync();
-        var received = await ProgramHost.CollectAsync(client, "#");
+        var (client, _) = await ConnectAsync();
         await client.SubscribeAsync("$SYS/ChassisTemperature");
-        await ProgramHost.PublishAsync(client, "IO/DI1Function", "3", retain: true);
+        // DI1 as a normally closed sensor alarm of zone 1: an open input is an alarm.
+        await ProgramHost.PublishAsync(client, "IO/DI1Function", "2", retain: true);
         await ProgramHost.PublishAsync(client, "IO/DI1Zone", "1", retain: true);
-        await Task.Delay(500);
+        await ProgramHost.PublishAsync(client, "Zones/1/5/Status", "1", retain: true);
+        await _host.WaitForAsync(() => Get("Zones/1/Status") == "1", "zone 1 OK");
 
         File.WriteAllText(_inputs, "{\"inputs\": 2, \"temperature\": 31.25}");
-        string Get(string topic) { lock (received) return received.GetValueOrDefault(topic, ""); }
         await _host.WaitForAsync(() => Get("$SYS/ChassisTemperature").StartsWith("31.3"), "the chassis temperature");
-        await _host.WaitForAsync(() => Get("IO/DI1") == "true", "DI1");
+        await _host.WaitForAsync(() => Get("IO/DI1") == "false", "DI1 closed");
+        File.WriteAllText(_inputs, "{\"inputs\": 0, \"temperature\": 31.25}");
+        await _host.WaitForAsync(() => Get("IO/DI1") == "true", "DI1 open");
+        // The zone takes the alarm with its devices' next status.
+        await ProgramHost.PublishAsync(client, "Zones/1/5/Status", "1", retain: true);
+        await _host.WaitForAsync(() => Get("Zones/1/Status") == "2", "the sensor alarm in zone 1");
 
         await ProgramHost.PublishAsync(client, "IO/DO1", "true", retain: true);
         await ProgramHost.PublishAsync(client, "IO/BiasTerm", "true", retain: true);
         await ProgramHost.PublishAsync(client, "IO/EndTerm", "true", retain: true);
-        await _host.WaitForAsync(() => (Olat() & 0x80) == 0 && (Olat() & 0b100) != 0, "DO1 and the bias terminator on the MCP23008");
+        await _host.WaitForAsync(() => (Olat() & 0x80) == 0 && (Olat() & 0b1100) == 0b1100, "DO1 and both terminators on the MCP23008");
         Assert.True(State().GetProperty("pins").TryGetProperty("16", out _), "the heartbeat LED pin");
     }
 
     [Fact]
     public async Task Zone_tests_store_reports_that_can_be_listed_and_fetched()
     {
-        var client = await _host.ConnectMqttAsync();
-        string me = client.Options.ClientId;
-        var received = await ProgramHost.CollectAsync(client, "#");
-        string Get(string topic) { lock (received) return received.GetValueOrDefault(topic, ""); }
-        await ProgramHost.PublishAsync(client, "Zones/1/Dev1/Status", "1", retain: true);
-        await ProgramHost.PublishAsync(client, "Devices/Dev1/Settings/DmpAEn", "true", retain: true);
+        var (client, me) = await ConnectAsync();
+        await DamperInZone1Async(client);
 
         foreach (var (damper, result) in new[] { ("1", "1"), ("4", "4") })
         {
@@ -79,6 +99,45 @@ public class FdcTests : IAsyncLifetime
         Assert.Equal("Stairs", report.GetProperty("Document").GetProperty("ZoneName").GetString());
         var pdf = Convert.FromBase64String(report.GetProperty("Pdf").GetString()!);
         Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(pdf, 0, 5));
+    }
+
+    [Fact]
+    public async Task An_aborted_test_stores_nothing_and_one_whose_dampers_never_answer_fails_after_five_minutes()
+    {
+        var (client, me) = await ConnectAsync();
+        await DamperInZone1Async(client);
+        await ProgramHost.PublishAsync(client, "Devices/Dev1/DmpA/TestStatus", "0", retain: true);
+
+        await ProgramHost.PublishAsync(client, "Zones/1/TestStatus", "2", retain: true);
+        await _host.WaitForAsync(() => Get("Zones/1/TestStatus") == "3", "the running test");
+        await ProgramHost.PublishAsync(client, "Zones/1/TestStatus", "5", retain: true);
+        await Task.Delay(3000);
+        Assert.Equal("5", Get("Zones/1/TestStatus"));
+        await ProgramHost.PublishAsync(client, "FdcReports/GetAll", "1");
+        await _host.WaitForAsync(() => Get($"{me}/FdcReports/GetAll_Response") == "[]", "an empty report list");
+
+        await ProgramHost.PublishAsync(client, "Zones/1/TestStatus", "2", retain: true);
+        await _host.WaitForAsync(() => Get("Zones/1/TestStatus") == "3", "the second test running");
+        await _host.WaitForAsync(() => Get("Zones/1/TestStatus") == "4", "the timeout", seconds: 330);
+        await ProgramHost.PublishAsync(client, "FdcReports/GetAll", "2");
+        await _host.WaitForAsync(() => Get($"{me}/FdcReports/GetAll_Response").Contains("\"Passed\":false"), "the failed report");
+    }
+
+    [Fact]
+    public async Task Only_the_included_zones_get_reports_and_a_bad_zone_list_changes_nothing()
+    {
+        var (client, me) = await ConnectAsync();
+        await ProgramHost.PublishAsync(client, "FdcReports/SetIncludedZones", "[\"2\"]");
+        await _host.WaitForAsync(() => Get($"{me}/FdcReports/SetIncludedZones_Response") == "[\"2\"]", "the set zones");
+        await ProgramHost.PublishAsync(client, "FdcReports/SetIncludedZones", "not a list");
+        await ProgramHost.PublishAsync(client, "FdcReports/GetIncludedZones", "");
+        await _host.WaitForAsync(() => Get($"{me}/FdcReports/GetIncludedZones_Response") == "[\"2\"]", "the zones unchanged");
+
+        await ProgramHost.PublishAsync(client, "Zones/1/Dev1/Status", "1", retain: true);
+        await ProgramHost.PublishAsync(client, "Zones/1/TestStatus", "2", retain: true);
+        await _host.WaitForAsync(() => Get("Zones/1/TestStatus") == "1", "the passed test");
+        await ProgramHost.PublishAsync(client, "FdcReports/GetAll", "1");
+        await _host.WaitForAsync(() => Get($"{me}/FdcReports/GetAll_Response") == "[]", "no report for zone 1");
     }
 
     [Fact]

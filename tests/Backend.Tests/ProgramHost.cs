@@ -35,6 +35,12 @@ public sealed class ProgramHost : IAsyncDisposable
 
     public string Log { get { lock (_log) return _log.ToString(); } }
 
+    /// <summary>
+    /// Where set, the program runs as run.sh runs it off the device: on the system stand-ins of
+    /// stubs/System, with this folder as their scratch and the folder above Apps as /opt/Backend.
+    /// </summary>
+    public string? SystemScratch { get; set; }
+
     public ProgramHost(string app, params (string Topic, string Payload)[] retained)
     {
         App = app;
@@ -78,13 +84,17 @@ public sealed class ProgramHost : IAsyncDisposable
 
     public async Task<ProgramHost> StartAsync()
     {
-        var start = new ProcessStartInfo("dotnet", Path.Combine(BinDir, "Backend.Engine.dll"))
+        var start = new ProcessStartInfo(SystemScratch is null ? "dotnet" : Path.Combine(RepoRoot, "stubs", "System", "isolate.sh"))
         {
             WorkingDirectory = BinDir,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             RedirectStandardInput = true
         };
+        if (SystemScratch is not null)
+            foreach (var argument in new[] { Path.GetDirectoryName(AppsDir)!, SystemScratch, "dotnet" })
+                start.ArgumentList.Add(argument);
+        start.ArgumentList.Add(Path.Combine(BinDir, "Backend.Engine.dll"));
         lock (_log) _log.Clear();
         if (_rtuDevice is null)
         {

@@ -42,7 +42,7 @@ public class HardwareFactoryRpi : BackgroundService
         try
         {
             // OS Detection
-            string osName = File.Exists("/proc/device-tree/model") ? await File.ReadAllTextAsync("/proc/device-tree/model", stoppingToken) : string.Empty;
+            string osName = File.Exists(StandInBoard.Board.ModelPath) ? await File.ReadAllTextAsync(StandInBoard.Board.ModelPath, stoppingToken) : string.Empty;
             // If the model file is missing, the empty string fails this check.
             if (!osName.Contains("Raspberry Pi"))
                 return;
@@ -355,8 +355,8 @@ public class HardwareFactoryRpi : BackgroundService
     }
 
     /// <summary>
-    /// A port counts as mass storage when some sd* block device's resolved path starts with the
-    /// port's sysfs path.
+    /// A port counts as mass storage when some sd* block device's resolved path lies under the
+    /// port's resolved sysfs path. Both are symbolic links in sysfs, resolved as realpath does.
     /// </summary>
     private static bool HasMassStorageOnPort(string usbDevicePath)
     {
@@ -366,13 +366,25 @@ public class HardwareFactoryRpi : BackgroundService
             string devicePath = Path.Combine(sdDevice, "device");
             if (File.Exists(devicePath) || Directory.Exists(devicePath))
             {
-                string resolved = Path.GetFullPath(devicePath);
-                if (resolved.StartsWith(usbDevicePath))
+                string resolved = RealPath(devicePath);
+                if (resolved.StartsWith(RealPath(usbDevicePath) + "/"))
                     return true;
             }
         }
 
         return false;
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern IntPtr realpath(string path, IntPtr resolvedPath);
+
+    private static string RealPath(string path)
+    {
+        IntPtr resolved = realpath(path, IntPtr.Zero);
+        if (resolved == IntPtr.Zero)
+            return path;
+        try { return Marshal.PtrToStringAnsi(resolved)!; }
+        finally { Marshal.FreeHGlobal(resolved); }
     }
 
     public override async Task StopAsync(CancellationToken cancellationToken)

@@ -27,8 +27,9 @@ namespace Backend.Engine.Platform.FunctionFdc
 
         private MqttServer jp;
 
-        private const string LatestJsonUrl = "https://static.vendor.example/FUN1500/latest.json";
-        private const string BaseDownloadUrl = "https://static.vendor.example/FUN1500/";
+        // UPDATE_SERVER_URL (ending in "/") points at another update server, e.g. a stand-in.
+        private static readonly string BaseDownloadUrl = Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "https://static.vendor.example/FUN1500/";
+        private static readonly string LatestJsonUrl = BaseDownloadUrl + "latest.json";
 
         public const string InboxDir = "/opt/Backend/Inbox";
 
