@@ -26,11 +26,14 @@ if [ ! -e /dev/ttyAMA4 ]; then
     while [ ! -e "$MODBUS_RTU_PORT" ]; do sleep 0.1; done
   fi
 fi
-if [ "$app" = Cloud ]; then
-  # Entra ID sign-in: the AzureAd section, unless set already.
-  export AzureAd__Instance=${AzureAd__Instance:-https://127.0.0.1:5050/}
-  export AzureAd__TenantId=${AzureAd__TenantId:-stand-in}
-  export AzureAd__ClientId=${AzureAd__ClientId:-cloud-app}
+if [ "$app" = Cloud ] && [ -z "${AzureAd__Instance:-}" ]; then
+  # Entra ID sign-in: unless the AzureAd section is set, the stand-in OpenID Connect provider on
+  # 127.0.0.1:5050, whose certificate the program trusts through SSL_CERT_FILE.
+  dotnet build "$here/stubs/EntraStandIn/EntraStandIn.csproj" -c Release -o "$out/entra-bin" -v q -nologo
+  dotnet "$out/entra-bin/EntraStandIn.dll" 5050 "$out/entra" > "$out/entra.log" 2>&1 &
+  while [ ! -f "$out/entra/standin.crt" ]; do sleep 0.1; done
+  export AzureAd__Instance=https://127.0.0.1:5050/ AzureAd__TenantId=stand-in AzureAd__ClientId=cloud-app
+  export SSL_CERT_FILE="$out/entra/standin.crt"
 fi
 cd "$out/bin"
 if [ "${HARDWARE_STANDIN:-}" = 1 ]; then

@@ -261,14 +261,15 @@ public class Program
     // Resolve the console log capture service so it subscribes to Console.SetOut early.
     webApp.Services.GetRequiredService<ConsoleCaptureService>();
 
+    // Middleware is executed in the order of app.Use____();
+    // Routing first, so that authorization sees the endpoint's [Authorize].
+    webApp.UseRouting();
     if (!configDir.EndsWith("FireDamperCentral")) {
       webApp.UseAuthentication();
       webApp.UseAuthorization();
     }
 
-    // Middleware is executed in the order of app.Use____();
     // Websocket server
-    webApp.UseRouting();
     webApp.UseWebsocketServer("/api");
     webApp.UseMqttServer("/mqtt");
     // On 404, serve index.html
