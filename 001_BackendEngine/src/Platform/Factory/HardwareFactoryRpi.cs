@@ -360,6 +360,7 @@ public class HardwareFactoryRpi : BackgroundService
     /// </summary>
     private static bool HasMassStorageOnPort(string usbDevicePath)
     {
+        string usbDeviceResolved = RealPath(usbDevicePath) + "/";
         // Check for sd* devices linked to this USB path
         foreach (string sdDevice in Directory.GetDirectories("/sys/block", "sd*"))
         {
@@ -367,7 +368,7 @@ public class HardwareFactoryRpi : BackgroundService
             if (File.Exists(devicePath) || Directory.Exists(devicePath))
             {
                 string resolved = RealPath(devicePath);
-                if (resolved.StartsWith(RealPath(usbDevicePath) + "/"))
+                if (resolved.StartsWith(usbDeviceResolved))
                     return true;
             }
         }
