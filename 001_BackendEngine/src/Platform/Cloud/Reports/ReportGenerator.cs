@@ -94,7 +94,7 @@ public class ReportGenerator
 
             var status = _appDb.Get($"Zones/{zoneId}/Status");
             var mode = _appDb.Get($"Zones/{zoneId}/Mode");
-            var lastTest = _appDb.Get($"Zones/{zoneId}/NextTest");
+            var lastTest = _appDb.Get($"Zones/{zoneId}/LastTest");
             // Counts devices whose Zone value equals this id string exactly.
             var deviceCount = _appDb.GetWithPattern($"Devices/+/Zone").Count(d => d.Value == zoneId);
 
