@@ -57,6 +57,8 @@ public static class Board
         catch (Exception) { return (0, 25.0); }
     }
 
+    private static readonly object StateLock = new();
+
     internal static void WriteState()
     {
         var state = new
@@ -64,7 +66,16 @@ public static class Board
             pins = Driver.IsValueCreated ? Driver.Value.Pins() : new Dictionary<int, bool>(),
             i2c = I2c.ToDictionary(d => $"0x{d.Key:X2}", d => d.Value.Registers())
         };
-        try { File.WriteAllText(StatePath, JsonSerializer.Serialize(state)); } catch (IOException) { }
+        // Written beside and moved in, so that a reader never sees it half written.
+        lock (StateLock)
+        {
+            try
+            {
+                File.WriteAllText(StatePath + ".new", JsonSerializer.Serialize(state));
+                File.Move(StatePath + ".new", StatePath, true);
+            }
+            catch (IOException) { }
+        }
     }
 }
 

@@ -195,15 +195,11 @@ public class EngineTests : IAsyncLifetime
         Assert.Equal("admin", me.GetProperty("userId").GetString());
     }
 
-    /// <summary>Saves until app.db holds these Test/ topics: writes reach it through AppDb's queue.</summary>
+    /// <summary>Saves until app.db holds these Test/ topics.</summary>
     private async Task SavedAsync(MQTTnet.IMqttClient client, string topics)
     {
         const string sql = "SELECT group_concat(Topic) FROM (SELECT Topic FROM Mqtt WHERE Topic LIKE 'Test/%' ORDER BY Topic);";
-        for (int i = 0; i < 50 && _host.QueryAppDb(sql) != topics; i++)
-        {
-            await ProgramHost.PublishAsync(client, "App/Save", "1");
-            await Task.Delay(200);
-        }
+        await _host.SaveUntilAsync(client, () => _host.QueryAppDb(sql) == topics);
         Assert.Equal(topics, _host.QueryAppDb(sql));
     }
 

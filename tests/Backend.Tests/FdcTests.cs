@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using MQTTnet;
 using Xunit;
@@ -141,18 +143,26 @@ public class FdcTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_test_schedule_is_armed_again_after_a_restart()
+    public async Task A_test_schedule_and_the_retained_settings_are_in_force_again_after_a_restart()
     {
         var client = await _host.ConnectMqttAsync();
         await ProgramHost.PublishAsync(client, "Zones/1/TestSchedule", "{\"weeks\":1,\"days\":[0],\"hours\":3,\"minutes\":0}", retain: true);
         await _host.WaitForAsync(() => _host.QueryAppDb("SELECT Payload FROM Mqtt WHERE Topic = 'Zones/1/NextTest';")?.StartsWith("Monday") == true
             || _host.Log.Contains("Zone:1 Weeks:1"), "the armed schedule");
-        await ProgramHost.PublishAsync(client, "App/Save", "1");
-        await Task.Delay(500);
+        // A schedule without days fails in its handler, which drops its client; the hardware loop must still run after the restart.
+        await ProgramHost.PublishAsync(await _host.ConnectMqttAsync(), "Zones/2/TestSchedule", "{\"weeks\":1,\"hours\":2}", retain: true);
+        await ProgramHost.PublishAsync(client, "IO/BiasTerm", "true", retain: true);
+        await ProgramHost.PublishAsync(client, "Users/LoginAttempts", "1", retain: true);
+        await _host.SaveUntilAsync(client, () => _host.QueryAppDb("SELECT Payload FROM Mqtt WHERE Topic = 'Users/LoginAttempts';") == "1");
 
         await _host.StopAsync();
+        File.Delete(_state);
         await _host.StartAsync();
         await _host.WaitForAsync(() => _host.Log.Contains("Zone:1 Weeks:1"), "the schedule armed after the restart");
+        await _host.WaitForAsync(() => _host.Log.Contains("[FunctionFDC] started."), "the hardware loop after the restart");
+        await _host.WaitForAsync(() => File.Exists(_state) && (Olat() & 0b0100) != 0, "the bias terminator after the restart");
+        await _host.Http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "nope" });
+        Assert.Equal((HttpStatusCode)429, (await _host.Http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "admin" })).StatusCode);
     }
 }
 

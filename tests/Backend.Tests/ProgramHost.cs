@@ -146,6 +146,16 @@ public sealed class ProgramHost : IAsyncDisposable
         }
     }
 
+    /// <summary>Publishes App/Save until the condition on app.db holds: writes reach it through AppDb's queue.</summary>
+    public async Task SaveUntilAsync(IMqttClient client, Func<bool> saved)
+    {
+        for (int i = 0; i < 50 && !saved(); i++)
+        {
+            await PublishAsync(client, "App/Save", "1");
+            await Task.Delay(200);
+        }
+    }
+
     /// <summary>Logs in with the seed's user and returns a token from GET /api/auth/token.</summary>
     public async Task<string> LoginTokenAsync()
     {

@@ -8,12 +8,14 @@ using MQTTnet.AspNetCore;
 using MQTTnet.Server;
 using Shared.Database;
 using Shared.Tools;
+using Backend.Engine.Mqtt;
 
 namespace Backend.Engine.Auth
 {
     public class SecurityService : BackgroundService
     {
         private readonly MqttServer _mqttServer = default!;
+        private readonly AppDb _appDb = default!;
 
         // Create tracking Dictionary: Tracks attempts and lockout status by IP adress
         private readonly ConcurrentDictionary<string, AttemptInfo> _ipFailures  = new();
@@ -27,9 +29,10 @@ namespace Backend.Engine.Auth
             
         }
 
-        public SecurityService(MqttServer mqttServer) : this()
+        public SecurityService(MqttServer mqttServer, AppDb appDb) : this()
         {
             _mqttServer = mqttServer ?? throw new ArgumentNullException(nameof(mqttServer));
+            _appDb = appDb;
         }
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -41,6 +44,8 @@ namespace Backend.Engine.Auth
             }
 
             _mqttServer.InterceptingPublishAsync += HandleMqttMessage;       
+            // The retained settings were republished before this handler was hooked.
+            await MqttHandler.HandRetainedAsync(_appDb, HandleMqttMessage, "Users/+");
             
             while (!stoppingToken.IsCancellationRequested)
             {

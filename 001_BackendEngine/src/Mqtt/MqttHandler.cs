@@ -99,5 +99,26 @@ namespace Backend.Engine.Mqtt
             Console.WriteLine($"[MQTT] Republished {retained.Count} retained topics.");
             _appDb.AppStarted = true;
         }
+
+        /// <summary>
+        /// Hands the stored retained topics that match the patterns to a handler hooked after the
+        /// republish at start, as the broker hands them on when they are published live. An error in
+        /// the handler is logged and ends no caller, as with a live publish.
+        /// </summary>
+        public static async Task HandRetainedAsync(AppDb appDb, Func<InterceptingPublishEventArgs, Task> handler, params string[] patterns)
+        {
+            foreach (var (topic, payload) in appDb.GetWithPatterns(patterns))
+            {
+                var message = new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(payload).WithRetainFlag(true).Build();
+                try
+                {
+                    await handler(new InterceptingPublishEventArgs(message, string.Empty, string.Empty, new Dictionary<object, object>(), CancellationToken.None));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[MQTT] Retained topic {topic} failed in its handler: {ex.Message}");
+                }
+            }
+        }
     }
 }

@@ -15,6 +15,7 @@ using Shared.Tools;
 
 
 using StandInBoard;
+using Backend.Engine.Mqtt;
 
 namespace Backend.Engine.Platform.FunctionFdc;
 
@@ -141,8 +142,8 @@ public class HardwareFunctionFdc : BackgroundService
             mqtt.InterceptingPublishAsync += HandleMqttMessage;
 
             InitZones();
-            // The retained test schedules were republished before this handler was hooked.
-            await _testLogic.CheckSchedule();
+            // The retained settings and test schedules were republished before this handler was hooked.
+            await MqttHandler.HandRetainedAsync(db, HandleMqttMessage, "IO/+", "Zones/+/TestSchedule");
 
             Console.WriteLine($"[FunctionFDC] started.");
             var ledHeartbeatState = false;
@@ -609,7 +610,7 @@ public class HardwareFunctionFdc : BackgroundService
                     if (!int.TryParse(payload, out var dI2Function))
                         break;
                     Console.WriteLine(
-                        $"[FunctionFDC] MQTT update received. Setting DI1 Function to: {dI2Function}."
+                        $"[FunctionFDC] MQTT update received. Setting DI2 Function to: {dI2Function}."
                     );
                     if (dI2Function is > 9 or <= 0)
                         break;
