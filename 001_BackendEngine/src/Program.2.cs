@@ -82,7 +82,12 @@ builder.Services.AddSingleton<AppDb>(sp => {
 
 var clientId = "<client-id>";
 
-builder.Services.AddAuthentication(OpenIdConnectDefaults.AuthenticationScheme)
+builder.Services.AddAuthentication(options =>
+    {
+        // Signed in with the cookie; the OpenID Connect scheme only challenges
+        options.DefaultScheme = CookieAuthenticationDefaults.AuthenticationScheme;
+        options.DefaultChallengeScheme = OpenIdConnectDefaults.AuthenticationScheme;
+    })
     .AddCookie(options =>
     {
         options.ExpireTimeSpan = TimeSpan.FromDays(90);
@@ -132,7 +137,7 @@ builder.Services.AddAuthorization(options =>
 });
 builder.Services.AddRazorPages();
 
-builder.Services.PostConfigure<CookieAuthenticationOptions>(OpenIdConnectDefaults.AuthenticationScheme,
+builder.Services.PostConfigure<CookieAuthenticationOptions>(CookieAuthenticationDefaults.AuthenticationScheme,
     options =>
     {
         options.Events.OnRedirectToAccessDenied = context =>
@@ -162,7 +167,8 @@ app.UseStaticFiles();
 
 app.MapGet("/login", async (HttpContext ctx, string? returnUrl) =>
 {
-    var returnPath = string.IsNullOrWhiteSpace(returnUrl) ? "/" : returnUrl;
+    // Only a path on this site: an absolute or protocol-relative address goes to "/"
+    var returnPath = string.IsNullOrWhiteSpace(returnUrl) || !returnUrl.StartsWith('/') || returnUrl.StartsWith("//") || returnUrl.StartsWith("/\\") ? "/" : returnUrl;
 
     await ctx.ChallengeAsync(OpenIdConnectDefaults.AuthenticationScheme, new AuthenticationProperties
     {
@@ -341,8 +347,9 @@ public class HubController : MessageManager
 
                 break;
             #endregion
-            case "General":
-                switch (splits[4])
+            case "Backend" when splits[1] == "General":
+                // Backend/General/SpecSheetOrder, as subscribed below
+                switch (splits[2])
                 {
 
                     case "SpecSheetOrder":

@@ -167,7 +167,7 @@ public class Program
                   context.HttpContext.Response.Cookies.Append("AuthSession", sessionToken, new CookieOptions
                   {
                       HttpOnly = true,
-                      Secure = false, // Set to true if using HTTPS
+                      Secure = context.HttpContext.Request.IsHttps, // Only over HTTPS when signed in over HTTPS
                       SameSite = SameSiteMode.Lax,
                       Expires = DateTimeOffset.UtcNow.AddYears(1)
                   });
@@ -243,6 +243,7 @@ public class Program
       else
       {
         Console.WriteLine($"[App] Using HTTP Port 8080 in development mode instead of {httpPort}.");
+        kestrelOptions.ListenAnyIP(8080);
       }
 
       Console.WriteLine($"[App] Using MQTT Port {1883}");

@@ -72,10 +72,11 @@ namespace Modbus
 
                         var readTask = _modbusClient.ReadHoldingRegistersAsync(1, 43, 1, stoppingToken);
                         // The request is started but not awaited, so the pin can be dropped to low
-                        // after 8 ms while the reply is still pending; the frame must fit in that
-                        // window at 9600 baud, or it is cut off, and a reply sent before the drop
-                        // is missed.
-                        await Task.Delay(8, stoppingToken);
+                        // while the reply is still pending. The 8-byte frame takes 8.3 ms at 9600
+                        // baud (10 bits a byte), so the pin drops after 10 ms, once it is out and
+                        // before the reply, which comes 3.5 characters (3.6 ms) after it at the
+                        // earliest.
+                        await Task.Delay(10, stoppingToken);
 
                         _gpioController.Write(TX_ENABLE_PIN, PinValue.Low);
 
@@ -91,7 +92,7 @@ namespace Modbus
                         await Task.Delay(20, stoppingToken);
 
                         readTask = _modbusClient.ReadHoldingRegistersAsync(1, 42, 1, stoppingToken);
-                        await Task.Delay(8, stoppingToken);
+                        await Task.Delay(10, stoppingToken);
 
                         _gpioController.Write(TX_ENABLE_PIN, PinValue.Low);
 
@@ -106,11 +107,13 @@ namespace Modbus
                 {
                 }
                 // Any failed read or publish is swallowed, so the retained topics keep their last
-                // value until a read succeeds.
-                await Task.Delay(1000, stoppingToken);
+                // value until a read succeeds. A stop ends the wait without throwing, so the port
+                // is closed and the pin released below.
+                await Task.Delay(1000, stoppingToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
 
             _modbusClient?.Close();
+            _gpioController?.Dispose();
             Console.WriteLine("[ModbusRtuImport] Stopped.");
         }
     }

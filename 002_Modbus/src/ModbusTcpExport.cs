@@ -59,9 +59,11 @@ namespace Modbus
                 catch (Exception)
                 {
                 }
-                await Task.Delay(1000, stoppingToken);
+                // A stop ends the wait without throwing, so the loop ends and the server is stopped.
+                await Task.Delay(1000, stoppingToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
 
+            _mqttServer.InterceptingPublishAsync -= HandleMqttMessage;
             _modbusTcpServer?.Stop();
             Console.WriteLine("[ModbusTcpExport] Stopped.");
         }

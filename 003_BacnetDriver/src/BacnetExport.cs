@@ -43,8 +43,8 @@ namespace BacnetDriver
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            // Wait until either the MQTT server or the application database is ready
-            while (!mqtt.IsStarted && !db.AppStarted)
+            // Wait until both the MQTT server and the application database are ready
+            while (!mqtt.IsStarted || !db.AppStarted)
             {
                 // This polls every 500 ms. If stopping is requested during the wait, the exception
                 // ends ExecuteAsync before anything is set up.
@@ -176,7 +176,8 @@ namespace BacnetDriver
             Console.WriteLine($"[BacnetExport] Initialized {NumberOfPoints} analog inputs.");
 
 
-            ana0 = new AnalogInput<double>(0, $"360.001-RT40_MV", $"Temperturføler øæåØÆÅ.!", 0.0, BacnetUnitsId.UNITS_DEGREES_CELSIUS)
+            // The next instance after the inputs above, so no two analog inputs share an identifier
+            ana0 = new AnalogInput<double>(NumberOfPoints, $"360.001-RT40_MV", $"Temperturføler øæåØÆÅ.!", 0.0, BacnetUnitsId.UNITS_DEGREES_CELSIUS)
             {
                 m_PROP_HIGH_LIMIT = 50,
                 m_PROP_LOW_LIMIT = -50,

@@ -268,20 +268,21 @@ namespace Shared.Database
         }
 
         /// <summary>
-        /// MQTT wildcards become LIKE's %, so both + and # match across '/' here, unlike
-        /// MqttToGlob. Other LIKE characters such as % and _ in the pattern are not escaped and act
-        /// as wildcards. Example: "Devices/+/Health" becomes "Devices/%/Health" and also matches
-        /// "Devices/a/b/Health".
+        /// Removes the retained topics that match the MQTT filter, as GetWithPattern finds them.
+        /// Example: "Devices/+/Health" removes "Devices/a/Health" but not "Devices/a/b/Health", and
+        /// % or _ in a topic are plain characters.
         /// </summary>
         public void RemoveRetainedTopics(string pattern)
         {
-            string query = "DELETE FROM Mqtt WHERE Topic LIKE @Pattern;";
-            string sqlPattern = pattern.Replace("+", "%").Replace("#", "%");
+            string query = "DELETE FROM Mqtt WHERE Topic = @Topic;";
 
-            QueueNonQuery(query, new Dictionary<string, object>
+            foreach (var topic in GetWithPattern(pattern).Keys)
             {
-                { "@Pattern", sqlPattern }
-            });
+                QueueNonQuery(query, new Dictionary<string, object>
+                {
+                    { "@Topic", topic }
+                });
+            }
         }
 
 
@@ -316,7 +317,8 @@ namespace Shared.Database
                 using var reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
-                    result[reader.GetString(0)] = reader.GetString(1);
+                    if (MqttTopicFilterComparer.Compare(reader.GetString(0), mqttPattern) == MqttTopicFilterCompareResult.IsMatch)
+                        result[reader.GetString(0)] = reader.GetString(1);
                 }
             }
             return result;
@@ -340,7 +342,8 @@ namespace Shared.Database
                     using var reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
-                        result[reader.GetString(0)] = reader.GetString(1);
+                        if (MqttTopicFilterComparer.Compare(reader.GetString(0), mqttPattern) == MqttTopicFilterCompareResult.IsMatch)
+                            result[reader.GetString(0)] = reader.GetString(1);
                     }
                 }
             }
@@ -349,14 +352,15 @@ namespace Shared.Database
         }
 
         // MQTT filter -> SQLite GLOB: a +/# segment becomes a wildcard, any other segment is escaped
-        // so literal GLOB metacharacters match literally instead of acting as wildcard syntax.
+        // so literal GLOB metacharacters match literally instead of acting as wildcard syntax. GLOB
+        // cannot keep "+" to one level, so the callers check each topic against the filter itself.
         private static string MqttToGlob(string mqtt)
         {
             var parts = mqtt.Split('/')
                 .Select(EscapeGlobLiteralSegment)
                 .Select(s => s switch
                 {
-                    "+" => "[^/]*",
+                    "+" => "*",
                     "#" => "*",
                     _ => s
                 });
@@ -371,9 +375,8 @@ namespace Shared.Database
             {
                 return s;
             }
-            // "[" is replaced first. Doing it after "]" would escape the brackets already added
-            // for "]", "*" and "?".
-            return s.Replace("[", "[[]").Replace("]", "[]]").Replace("*", "[*]").Replace("?", "[?]");
+            // One pass over the characters, so the brackets added for one are not escaped again.
+            return string.Concat(s.Select(c => c is '[' or ']' or '*' or '?' ? $"[{c}]" : c.ToString()));
         }
 
 
@@ -457,15 +460,15 @@ namespace Shared.Database
 
 
         /// <summary>
-        /// The missing-row case reaches TryParse as "0" through ExecuteScalar, so an absent
-        /// App/HttpPort topic returns port 0 rather than null. Only a payload that is not a number
-        /// returns null.
+        /// The missing-row case comes back from ExecuteScalar as the integer 0, not a payload
+        /// string, so an absent App/HttpPort topic returns null, as does a payload that is not a
+        /// number.
         /// </summary>
         public int? GetHttpPort()
         {
             lock (_dbLock)
             {
-                if (int.TryParse(ExecuteScalar("SELECT Payload FROM Mqtt WHERE Topic = 'App/HttpPort';").ToString(), out var port))
+                if (int.TryParse(ExecuteScalar("SELECT Payload FROM Mqtt WHERE Topic = 'App/HttpPort';") as string, out var port))
                 {
                     return port;
                 }
@@ -514,13 +517,13 @@ namespace Shared.Database
 
 
         /// <summary>
-        /// An absent App/HttpsPort row returns 0 rather than null in the same way as GetHttpPort.
+        /// An absent App/HttpsPort row returns null in the same way as GetHttpPort.
         /// </summary>
         public int? GetHttpsPort()
         {
             lock (_dbLock)
             {
-                if (int.TryParse(ExecuteScalar("SELECT Payload FROM Mqtt WHERE Topic = 'App/HttpsPort';")?.ToString(), out var port))
+                if (int.TryParse(ExecuteScalar("SELECT Payload FROM Mqtt WHERE Topic = 'App/HttpsPort';") as string, out var port))
                     return port;
                 else
                     return null;

@@ -1,6 +1,7 @@
 using MQTTnet.Server;
 using System.Buffers;
 using System.Collections.Concurrent;
+using System.Globalization;
 
 namespace Shared.Database;
 
@@ -32,6 +33,8 @@ public class GraphDb
         {
             // Value is stored as a string; queries parse it back to double on read.
             node.Properties["value"] = value;
+            // The cached query results are stale now
+            _queryCache.Clear();
         }
 
         return Task.CompletedTask;
@@ -57,7 +60,7 @@ public class GraphDb
 
     public async Task<object> QueryAsync(string query)
     {
-        // Cached answers are not invalidated when node values change, so results can be stale.
+        // Cached answers are dropped when a node value changes.
         if (_queryCache.TryGetValue(query, out var cachedResult))
         {
             return cachedResult;
@@ -75,7 +78,7 @@ public class GraphDb
         {
             // For "FindTempAbove=72", the threshold is 72 and only readings strictly greater
             // match.
-            var threshold = double.Parse(query.Split('=')[1]);
+            var threshold = double.Parse(query.Split('=')[1], CultureInfo.InvariantCulture);
             var tempNodes = _nodes.Values
                 .Where(n => n.Type == "brick:TemperatureSensor");
 
@@ -84,7 +87,7 @@ public class GraphDb
             {
                 // Nodes with no value or a non-numeric value are skipped rather than failing.
                 if (node.Properties.TryGetValue("value", out var valueObj) &&
-                    double.TryParse(valueObj.ToString(), out var value) &&
+                    double.TryParse(valueObj.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) &&
                     value > threshold)
                 {
                     result.Add(new { Id = node.Id, Value = value });

@@ -82,15 +82,17 @@ namespace Shared.Database
                     {
                         fileConnection.BackupDatabase(_memoryConnection);
                     }
-                    else
-                    {
-                        LoadSchemaAndRecentData(fileConnection);
-                    }
 
+                    // Attached before the recent data is loaded, which reads it from the file
                     using (var command = new SqliteCommand("ATTACH DATABASE @FilePath AS file;", _memoryConnection))
                     {
                         command.Parameters.AddWithValue("@FilePath", filePath);
                         command.ExecuteNonQuery();
+                    }
+
+                    if (databaseSizeInBytes > allowedMemory / 3)
+                    {
+                        LoadSchemaAndRecentData(fileConnection);
                     }
 
                     CreateFileDbIndexTable();
@@ -117,13 +119,14 @@ namespace Shared.Database
                         }
                         List<string> tables = GetTableNames(fileConnection);
 
-                        // Load data for tables that have a "Time" column, limit time to the last 30 days
-                        foreach (var table in tables.Where(table => TableHasTimeColumn(fileConnection, table)))
+                        // Load data for tables that have a "Time" column, limit time to the last 30 days;
+                        // the others (TopicIndex) whole, as the topics' tables are found through it
+                        foreach (var table in tables)
                         {
                             using (var cmd = new SqliteCommand($@"
                     INSERT INTO {QuoteIdentifier(table)} 
-                    SELECT * FROM main.{QuoteIdentifier(table)} 
-                    WHERE Time >= datetime('now', '-30 days');
+                    SELECT * FROM file.{QuoteIdentifier(table)} 
+                    {(TableHasTimeColumn(fileConnection, table) ? "WHERE Time >= datetime('now', '-30 days')" : "")};
                 ", _memoryConnection))
                             {
                                 cmd.ExecuteNonQuery();
@@ -290,34 +293,38 @@ namespace Shared.Database
         // Query data dynamically
         public List<Dictionary<string, object>> QueryData(string tableName, string whereClause)
         {
-            // Check if the requested data exists in memory
-            if (!IsDataInMemory(tableName, whereClause))
+            // The worker writes on the same connection under this lock
+            lock (_dbLock)
             {
-                // Load missing data from the main database file
-                Console.WriteLine($"[HistoryDb] Data not found in memory for table '{tableName}'. Loading from disk...");
-                LoadDataFromDisk(_filePath, tableName, whereClause);
-            }
-
-            // Execute the query in memory
-            using (var command = _memoryConnection.CreateCommand())
-            {
-                command.CommandText = $"SELECT * FROM {QuoteIdentifier(RemoveSqlInjection(tableName))} WHERE {whereClause};";
-
-                var result = new List<Dictionary<string, object>>();
-                using (var reader = command.ExecuteReader())
+                // Check if the requested data exists in memory
+                if (!IsDataInMemory(tableName, whereClause))
                 {
-                    while (reader.Read())
-                    {
-                        var row = new Dictionary<string, object>();
-                        for (int i = 0; i < reader.FieldCount; i++)
-                        {
-                            row[reader.GetName(i)] = reader.GetValue(i);
-                        }
-                        result.Add(row);
-                    }
+                    // Load missing data from the main database file
+                    Console.WriteLine($"[HistoryDb] Data not found in memory for table '{tableName}'. Loading from disk...");
+                    LoadDataFromDisk(_filePath, tableName, whereClause);
                 }
 
-                return result;
+                // Execute the query in memory
+                using (var command = _memoryConnection.CreateCommand())
+                {
+                    command.CommandText = $"SELECT * FROM {QuoteIdentifier(RemoveSqlInjection(tableName))} WHERE {whereClause};";
+
+                    var result = new List<Dictionary<string, object>>();
+                    using (var reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            var row = new Dictionary<string, object>();
+                            for (int i = 0; i < reader.FieldCount; i++)
+                            {
+                                row[reader.GetName(i)] = reader.GetValue(i);
+                            }
+                            result.Add(row);
+                        }
+                    }
+
+                    return result;
+                }
             }
         }
         // Save changes to file
@@ -352,6 +359,7 @@ namespace Shared.Database
                 if (tableName == "TopicIndex")
                 {
                     using (var command = new SqliteCommand($@"
+                    DELETE FROM file.{QuoteIdentifier(tableName)} WHERE TopicName NOT IN (SELECT TopicName FROM {QuoteIdentifier(tableName)});
                     INSERT OR REPLACE INTO file.{QuoteIdentifier(tableName)} (TopicName, TableName, DataType, Info, Unit)
                     SELECT TopicName, TableName, DataType, Info, Unit
                     FROM {QuoteIdentifier(tableName)};", _memoryConnection))
@@ -396,7 +404,8 @@ namespace Shared.Database
                     {
                         var name = reader.GetString(1);
                         var type = reader.GetString(2);
-                        columns.Add($"{name} {type}");
+                        // The primary key (pk column) keeps INSERT OR REPLACE from adding duplicates
+                        columns.Add(reader.GetInt32(5) > 0 ? $"{name} {type} PRIMARY KEY" : $"{name} {type}");
                     }
                 }
                 var createTableCommandText = $@"
@@ -415,12 +424,13 @@ namespace Shared.Database
             {
                 var memorySchema = GetSchema(memoryCommand);
 
-                using (var fileCommand = new SqliteCommand($"PRAGMA table_info({QuoteIdentifier(tableName)});", _memoryConnection))
+                using (var fileCommand = new SqliteCommand($"PRAGMA file.table_info({QuoteIdentifier(tableName)});", _memoryConnection))
                 {
                     SwitchToFileContext();
                     var fileSchema = GetSchema(fileCommand);
 
-                    if (!memorySchema.SequenceEqual(fileSchema))
+                    // No columns: the table is not in the file yet and is made there next
+                    if (fileSchema.Count > 0 && !memorySchema.SequenceEqual(fileSchema))
                     {
                         // Log schema mismatch for debugging
                         Console.WriteLine($"[HistoryDb] Schema mismatch detected for table {tableName}.");
@@ -586,7 +596,7 @@ namespace Shared.Database
             Dictionary<string, object> parameters = new()
             {
                 { "@Time", DateTime.UtcNow },
-                { "@Value", value is double ? value : Convert.ToDouble(value) }
+                { "@Value", value is double or string ? value : Convert.ToDouble(value) }
             };
 
             // Kör query
@@ -602,93 +612,97 @@ namespace Shared.Database
             bool includeState = false,
             bool includeNote = false)
         {
-            string tableName = GetTableName(topicName);
-
-            // Bygg query basedd på vilka collumns som ska inkluderas
-            string selectQuery = $@"
-    SELECT Time, Value {(includeState ? ", State" : "")} {(includeNote ? ", Note" : "")}
-    FROM {QuoteIdentifier(tableName)} 
-    WHERE Time BETWEEN @Start AND @End
-    ORDER BY Time ASC;";
-
-            using var command = new SqliteCommand(selectQuery, _memoryConnection);
-            command.Parameters.AddWithValue("@Start", start);
-            command.Parameters.AddWithValue("@End", end);
-
-            using var reader = command.ExecuteReader();
-            using var jsonStream = new MemoryStream();
-            using var jsonWriter = new Utf8JsonWriter(jsonStream, new JsonWriterOptions { SkipValidation = true });
-
-            int recordCount = 0;
-
-            switch (dataStructure)
+            // The worker writes on the same connection under this lock
+            lock (_dbLock)
             {
-                case "array":
-                    // Initialize StringBuilders for JSON arrays
-                    StringBuilder timeArray = new StringBuilder();
-                    StringBuilder valueArray = new StringBuilder();
-                    try
-                    {
-                        while (reader.Read())
+                string tableName = GetTableName(topicName);
+
+                // Bygg query basedd på vilka collumns som ska inkluderas
+                string selectQuery = $@"
+        SELECT Time, Value {(includeState ? ", State" : "")} {(includeNote ? ", Note" : "")}
+        FROM {QuoteIdentifier(tableName)} 
+        WHERE Time BETWEEN @Start AND @End
+        ORDER BY Time ASC;";
+
+                using var command = new SqliteCommand(selectQuery, _memoryConnection);
+                command.Parameters.AddWithValue("@Start", start);
+                command.Parameters.AddWithValue("@End", end);
+
+                using var reader = command.ExecuteReader();
+                using var jsonStream = new MemoryStream();
+                using var jsonWriter = new Utf8JsonWriter(jsonStream, new JsonWriterOptions { SkipValidation = true });
+
+                int recordCount = 0;
+
+                switch (dataStructure)
+                {
+                    case "array":
+                        // Initialize StringBuilders for JSON arrays
+                        StringBuilder timeArray = new StringBuilder();
+                        StringBuilder valueArray = new StringBuilder();
+                        try
                         {
-                            recordCount++;
+                            while (reader.Read())
+                            {
+                                recordCount++;
 
-                            // Append Time to the array string
-                            if (timeArray.Length > 0) timeArray.Append(',');
-                            timeArray.Append($"\"{reader.GetDateTime(0).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)}\"");
+                                // Append Time to the array string
+                                if (timeArray.Length > 0) timeArray.Append(',');
+                                timeArray.Append($"\"{reader.GetDateTime(0).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)}\"");
 
-                            // Append Value to the array string
-                            if (valueArray.Length > 0) valueArray.Append(',');
-                            valueArray.Append(reader.GetDouble(1).ToString(CultureInfo.InvariantCulture));
+                                // Append Value to the array string
+                                if (valueArray.Length > 0) valueArray.Append(',');
+                                valueArray.Append(reader.GetDouble(1).ToString(CultureInfo.InvariantCulture));
+                            }
+
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine("[HistoryDb] Database query failed: " + ex.Message);
                         }
 
-                    }
-                    catch (Exception ex)
-                    {
-                        Console.WriteLine("[HistoryDb] Database query failed: " + ex.Message);
-                    }
+                        // Write the JSON object
+                        jsonWriter.WriteStartObject();
+                        jsonWriter.WritePropertyName("T");
+                        jsonWriter.WriteRawValue($"[{timeArray}]");
+                        jsonWriter.WritePropertyName("V");
+                        jsonWriter.WriteRawValue($"[{valueArray}]");
+                        jsonWriter.WriteEndObject();
+                        break;
 
-                    // Write the JSON object
-                    jsonWriter.WriteStartObject();
-                    jsonWriter.WritePropertyName("T");
-                    jsonWriter.WriteRawValue($"[{timeArray}]");
-                    jsonWriter.WritePropertyName("V");
-                    jsonWriter.WriteRawValue($"[{valueArray}]");
-                    jsonWriter.WriteEndObject();
-                    break;
-
-                case "object":
-                    Console.WriteLine("Object format");
-                    // Start JSON array
-                    jsonWriter.WriteStartArray();
-                    try
-                    {
-                        while (reader.Read())
+                    case "object":
+                        Console.WriteLine("Object format");
+                        // Start JSON array
+                        jsonWriter.WriteStartArray();
+                        try
                         {
-                            recordCount++;
+                            while (reader.Read())
+                            {
+                                recordCount++;
 
-                            // Write each object
-                            jsonWriter.WriteStartObject();
-                            jsonWriter.WriteString("T", reader.GetDateTime(0).ToString("yyyy-MM-dd HH:mm:ss"));
-                            jsonWriter.WriteNumber("V", reader.GetDouble(1));
-                            jsonWriter.WriteEndObject();
+                                // Write each object
+                                jsonWriter.WriteStartObject();
+                                jsonWriter.WriteString("T", reader.GetDateTime(0).ToString("yyyy-MM-dd HH:mm:ss"));
+                                jsonWriter.WriteNumber("V", reader.GetDouble(1));
+                                jsonWriter.WriteEndObject();
+                            }
                         }
-                    }
-                    catch (Exception ex)
-                    {
-                        Console.WriteLine("[HistoryDb] Database query failed: " + ex.Message);
-                    }
-                    // End JSON array
-                    jsonWriter.WriteEndArray();
-                    break;
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine("[HistoryDb] Database query failed: " + ex.Message);
+                        }
+                        // End JSON array
+                        jsonWriter.WriteEndArray();
+                        break;
 
-                default:
-                    throw new ArgumentException($"Invalid dataStructure: {dataStructure}");
+                    default:
+                        throw new ArgumentException($"Invalid dataStructure: {dataStructure}");
+                }
+
+                jsonWriter.Flush();
+                Console.WriteLine($"[HistoryDb] Retrieved {recordCount} records from {tableName}.");
+                return Encoding.UTF8.GetString(jsonStream.ToArray());
             }
-
-            jsonWriter.Flush();
-            Console.WriteLine($"[HistoryDb] Retrieved {recordCount} records from {tableName}.");
-            return Encoding.UTF8.GetString(jsonStream.ToArray());
         }
 
         // Get Database Metrics
@@ -827,7 +841,8 @@ namespace Shared.Database
                 SELECT TableName FROM TopicIndex WHERE TopicName = @TopicName;", _memoryConnection);
             command.Parameters.AddWithValue("@TopicName", topicName);
 
-            object? result = command.ExecuteScalar();
+            object? result;
+            lock (_dbLock) result = command.ExecuteScalar();
             if (result == null)
             {
                 throw new Exception($"TopicName '{topicName}' not found in TopicIndex.");

@@ -111,9 +111,10 @@ public class SaveService : BackgroundService
             }
             catch (Exception ex)
             {
-                // Save errors are logged and the loop continues. _lastSaveTime is not updated, so
-                // the next wait is zero and the save is attempted again at once.
+                // Save errors are logged and the loop continues. The next attempt waits a full
+                // interval, so a lasting fault (a full disk) is not retried in a tight loop.
                 Console.WriteLine("[SaveService] Error during save operation: " + ex.Message);
+                _lastSaveTime = DateTime.Now;
             }
         }
     }
@@ -136,8 +137,7 @@ public class SaveService : BackgroundService
                 if (int.TryParse(payload, out int newInterval))
                 {
                     Console.WriteLine($"[SaveService] MQTT update received. New interval: {newInterval} minutes.");
-                    // An out-of-range value throws from SetSaveInterval back into the broker's
-                    // publish handling.
+                    // An out-of-range value is logged and ignored by SetSaveInterval.
                     SetSaveInterval(newInterval);
                 }
                 else
@@ -167,8 +167,10 @@ public class SaveService : BackgroundService
             // Both bounds are inclusive. The stored interval is left unchanged when the value is
             // rejected.
             if (newInterval < _minSaveInterval || newInterval > _maxSaveInterval)
-                throw new ArgumentOutOfRangeException(nameof(newInterval),
-                    $"[SaveService] Interval must be between {_minSaveInterval} and {_maxSaveInterval} minutes.");
+            {
+                Console.WriteLine($"[SaveService] Interval must be between {_minSaveInterval} and {_maxSaveInterval} minutes.");
+                return;
+            }
 
             _saveIntervalMinutes = newInterval;
             var elapsed = (DateTime.Now - _lastSaveTime).TotalMinutes;
@@ -188,18 +190,19 @@ public class SaveService : BackgroundService
                 Console.WriteLine($"[SaveService] Timer adjusted. Next save in {remaining:0.0} minutes.");
             }
 
-            // Cancel old token and create new one to restart delay
-            _intervalChangeTokenSource.Cancel();
-            // The cancel above wakes the waiting loop. The loop then links to the new source
-            // created next and waits only the remaining time.
-            _intervalChangeTokenSource.Dispose();
+            // Create the new token first, then cancel the old one to restart delay
+            var oldTokenSource = _intervalChangeTokenSource;
             _intervalChangeTokenSource = new CancellationTokenSource();
+            // The cancel below wakes the waiting loop. The loop then links to the new source
+            // created above and waits only the remaining time.
+            oldTokenSource.Cancel();
+            oldTokenSource.Dispose();
         }
     }
 
     /// <summary>
-    /// Writes AppDb first, then HistoryDb. _lastSaveTime moves only after both succeed, so a
-    /// failure leaves a save still due.
+    /// Writes AppDb first, then HistoryDb. _lastSaveTime moves here only after both succeed; the
+    /// loop moves it after a failed timed save, so the next attempt waits a full interval.
     /// </summary>
     public void SaveApp()
     {

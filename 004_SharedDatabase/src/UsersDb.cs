@@ -102,7 +102,7 @@ public class UsersDb : IDisposable
             using var conn = GetConnection();
 
             // Check if exists
-            using (var check = new SqliteCommand("SELECT Id FROM Domains WHERE Domain = @Domain;", conn))
+            using (var check = new SqliteCommand("SELECT Id FROM Domains WHERE Domain = @Domain COLLATE NOCASE;", conn))
             {
                 check.Parameters.AddWithValue("@Domain", domain);
                 var existing = check.ExecuteScalar();
@@ -119,8 +119,8 @@ public class UsersDb : IDisposable
                 ? "Administrator"
                 : "Freemium";
 
-            // Two fixed names get Administrator, compared case-insensitively. The lookup above is
-            // case-sensitive, so a differently cased name creates a separate row.
+            // Two fixed names get Administrator, compared case-insensitively, as the lookup above
+            // is, so a differently cased name finds the same row.
             using var insert = new SqliteCommand(
                 "INSERT INTO Domains (Domain, Tier) VALUES (@Domain, @Tier) RETURNING Id;", conn);
             insert.Parameters.AddWithValue("@Domain", domain);

@@ -56,6 +56,9 @@ public class FdcTests : IAsyncLifetime
         // DI1 as a normally closed sensor alarm of zone 1: an open input is an alarm.
         await ProgramHost.PublishAsync(client, "IO/DI1Function", "2", retain: true);
         await ProgramHost.PublishAsync(client, "IO/DI1Zone", "1", retain: true);
+        // DI2 as a normally open sensor alarm of zone 2: a closed input is an alarm.
+        await ProgramHost.PublishAsync(client, "IO/DI2Function", "3", retain: true);
+        await ProgramHost.PublishAsync(client, "IO/DI2Zone", "2", retain: true);
         await ProgramHost.PublishAsync(client, "Zones/1/5/Status", "1", retain: true);
         await _host.WaitForAsync(() => Get("Zones/1/Status") == "1", "zone 1 OK");
 
@@ -67,6 +70,8 @@ public class FdcTests : IAsyncLifetime
         // The zone takes the alarm with its devices' next status.
         await ProgramHost.PublishAsync(client, "Zones/1/5/Status", "1", retain: true);
         await _host.WaitForAsync(() => Get("Zones/1/Status") == "2", "the sensor alarm in zone 1");
+        File.WriteAllText(_inputs, "{\"inputs\": 1, \"temperature\": 31.25}");
+        await _host.WaitForAsync(() => Get("Zones/2/DI2/Alarm") == "true", "the normally open sensor alarm of zone 2");
 
         await ProgramHost.PublishAsync(client, "IO/DO1", "true", retain: true);
         await ProgramHost.PublishAsync(client, "IO/BiasTerm", "true", retain: true);

@@ -80,7 +80,7 @@ namespace Backend.Engine.Auth
             Response.Cookies.Append("AuthSession", session_id, new CookieOptions
             {
                 HttpOnly = true,
-                Secure = false,
+                Secure = Request.IsHttps,
                 SameSite = SameSiteMode.Lax,
                 Expires = DateTimeOffset.UtcNow.AddYears(1)
             });
@@ -300,7 +300,7 @@ namespace Backend.Engine.Auth
             Response.Cookies.Append("AuthSession", sessionId, new CookieOptions
             {
                 HttpOnly = true,
-                Secure = false,
+                Secure = Request.IsHttps,
                 SameSite = SameSiteMode.Lax,
                 Expires = DateTimeOffset.UtcNow.AddYears(1)
             });

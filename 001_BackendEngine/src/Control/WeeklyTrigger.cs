@@ -37,6 +37,8 @@ namespace Backend.Engine.Control
             if (weeksInterval < 1 ||dayArray.ToArray().Length == 0)
             {
                 Console.WriteLine("Trigger disabled");
+                // A schedule already running is stopped, so it does not keep firing
+                Stop();
                 return;
             }
 
@@ -140,7 +142,8 @@ namespace Backend.Engine.Control
                 lock (_lock)
                 {
                     _isRunning = false;
-                    ScheduleNextRun();
+                    // Stopped or disposed while the job ran: no timer is made again
+                    if (_timer != null) ScheduleNextRun();
                 }
             }
         }

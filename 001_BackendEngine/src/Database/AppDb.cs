@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Data.Sqlite;
+using MQTTnet;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -92,25 +93,31 @@ namespace Backend.Engine.Database
 
         /// <summary>
         /// Writes the in-memory copy over the disk file. The worker is paused first and the lock
-        /// held, so the backup sees no half-applied queued write. If the backup throws, Set is
-        /// never reached and the worker stays paused.
+        /// held, so the backup sees no half-applied queued write. If the backup throws, the worker
+        /// is still resumed and the exception goes to the caller.
         /// </summary>
         public void SaveChangesToFile()
         {
             _pauseWorker.Reset();
-            lock (_dbLock)
+            try
             {
-                if (_memoryConnection == null)
-                    throw new InvalidOperationException("[AppDb] Not initialized.");
-
-                string connectionString = $"Data Source={_filePath};";
-                using (SqliteConnection diskConnection = new SqliteConnection(connectionString))
+                lock (_dbLock)
                 {
-                    diskConnection.Open();
-                    _memoryConnection.BackupDatabase(diskConnection, "main", "main");
+                    if (_memoryConnection == null)
+                        throw new InvalidOperationException("[AppDb] Not initialized.");
+
+                    string connectionString = $"Data Source={_filePath};";
+                    using (SqliteConnection diskConnection = new SqliteConnection(connectionString))
+                    {
+                        diskConnection.Open();
+                        _memoryConnection.BackupDatabase(diskConnection, "main", "main");
+                    }
                 }
             }
-            _pauseWorker.Set();
+            finally
+            {
+                _pauseWorker.Set();
+            }
         }
 
         public void QueueNonQuery(string query, Dictionary<string, object>? parameters = null)
@@ -138,16 +145,17 @@ namespace Backend.Engine.Database
         }
 
         /// <summary>
-        /// Turns MQTT wildcards into LIKE wildcards. For example "a/+/c" becomes "a/%/c". Because %
-        /// also matches '/', '+' here can span several levels, and '_' or '%' inside the topic also
-        /// act as wildcards.
+        /// Removes the retained topics that match the MQTT filter, as GetWithPattern finds them, so
+        /// '+' stays within one level and '_' or '%' in a topic are plain characters.
         /// </summary>
         public void RemoveRetainedTopics(string pattern)
         {
-            var sqlPattern = pattern.Replace("+", "%").Replace("#", "%");
-            var query = "DELETE FROM Mqtt WHERE Topic LIKE @Pattern;";
-            var parameters = new Dictionary<string, object> { { "@Pattern", sqlPattern } };
-            QueueNonQuery(query, parameters);
+            var query = "DELETE FROM Mqtt WHERE Topic = @Topic;";
+            foreach (var topic in GetWithPattern(pattern).Keys)
+            {
+                var parameters = new Dictionary<string, object> { { "@Topic", topic } };
+                QueueNonQuery(query, parameters);
+            }
         }
 
         public string Get(string topic)
@@ -183,8 +191,10 @@ namespace Backend.Engine.Database
                         while (reader.Read())
                         {
                             // A later row with the same topic overwrites an earlier one, so each
-                            // topic appears once.
-                            results[reader.GetString(0)] = reader.GetString(1);
+                            // topic appears once. GLOB lets '+' span levels; the filter check
+                            // holds it to one.
+                            if (MqttTopicFilterComparer.Compare(reader.GetString(0), mqttPattern) == MqttTopicFilterCompareResult.IsMatch)
+                                results[reader.GetString(0)] = reader.GetString(1);
                         }
                     }
                 }
@@ -211,7 +221,8 @@ namespace Backend.Engine.Database
                         using (var reader = command.ExecuteReader())
                         {
                             while (reader.Read())
-                                results[reader.GetString(0)] = reader.GetString(1);
+                                if (MqttTopicFilterComparer.Compare(reader.GetString(0), mqttPattern) == MqttTopicFilterCompareResult.IsMatch)
+                                    results[reader.GetString(0)] = reader.GetString(1);
                         }
                     }
                 }
@@ -230,7 +241,7 @@ namespace Backend.Engine.Database
             .Select(EscapeGlobLiteralSegment)
             .Select(s => s switch
             {
-                "+" => "[^/]*",
+                "+" => "*",
                 "#" => "*",
                 _ => s
             });
@@ -332,9 +343,9 @@ namespace Backend.Engine.Database
         {
             lock (_dbLock)
             {
-                // A missing row becomes 0 through ExecuteScalar, so the result is the port 0
-                // rather than null.
-                var portString = ExecuteScalar("SELECT Payload FROM Mqtt WHERE Topic = 'App/HttpPort';").ToString()!;
+                // A missing row comes back from ExecuteScalar as the integer 0, not a payload
+                // string, and gives null.
+                var portString = ExecuteScalar("SELECT Payload FROM Mqtt WHERE Topic = 'App/HttpPort';") as string;
                 return int.TryParse(portString, out int port) ? port : (int?)null;
             }
         }
@@ -343,7 +354,7 @@ namespace Backend.Engine.Database
         {
             lock (_dbLock)
             {
-                var portString = ExecuteScalar("SELECT Payload FROM Mqtt WHERE Topic = 'App/HttpsPort';")?.ToString();
+                var portString = ExecuteScalar("SELECT Payload FROM Mqtt WHERE Topic = 'App/HttpsPort';") as string;
                 return int.TryParse(portString, out int port) ? port : (int?)null;
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -39,9 +40,10 @@ namespace Backend.Engine.Database
             // Update node value based on MQTT topic
             if (_nodes.TryGetValue(topic, out var node))
             {
-                // Properties is a plain Dictionary, so this write can race with queries that read
-                // it at the same time.
+                // Properties is a ConcurrentDictionary, as queries read it at the same time. A new
+                // value makes the cached query results stale, so they are dropped.
                 node.Properties["value"] = value;
+                _queryCache.Clear();
             }
 
             return Task.CompletedTask;
@@ -65,8 +67,7 @@ namespace Backend.Engine.Database
 
         public async Task<object?> QueryAsync(string query)
         {
-            // Cached results are returned even after node values change, so a repeated query can
-            // give stale readings.
+            // Cached results are dropped when a node value changes.
             if (_queryCache.TryGetValue(query, out var cachedResult))
                 return cachedResult;
 
@@ -83,14 +84,14 @@ namespace Backend.Engine.Database
             {
                 // Takes the text after the first '='. For example "FindTempAbove=21.5" gives 21.5;
                 // a missing '=' or a non-number throws.
-                var threshold = double.Parse(query.Split('=')[1]);
+                var threshold = double.Parse(query.Split('=')[1], CultureInfo.InvariantCulture);
                 var sensors = _nodes.Values
                     .Where(n => n.Type == "brick:TemperatureSensor");
 
                 var results = new List<object>();
                 foreach (var node in sensors)
                 {
-                    if (node.Properties.TryGetValue("value", out var val) && double.TryParse(val.ToString(), out var value) && value > threshold)
+                    if (node.Properties.TryGetValue("value", out var val) && double.TryParse(val.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && value > threshold)
                         results.Add(new { node.Id, Value = value });
                 }
 
@@ -120,11 +121,11 @@ namespace Backend.Engine.Database
         {
             Id = id;
             Type = type;
-            Properties = properties ?? new Dictionary<string, object>();
+            Properties = new ConcurrentDictionary<string, object>(properties ?? new Dictionary<string, object>());
         }
         public string Id { get; }
         public string Type { get; }
-        public Dictionary<string, object> Properties { get; }
+        public ConcurrentDictionary<string, object> Properties { get; }
         public List<Edge> Edges { get; } = new List<Edge>();
     }
 

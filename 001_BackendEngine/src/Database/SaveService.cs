@@ -92,11 +92,17 @@ namespace Backend.Engine.Database
                         Console.WriteLine("[SaveService] Interval change detected. Restarting timer...");
                     }
                 }
+                catch (ObjectDisposedException)
+                {
+                    // StopAsync disposed the change source before the stop token was cancelled.
+                    break;
+                }
                 catch (Exception ex)
                 {
                     // A failed save is logged and the loop keeps going, so the next attempt waits
                     // a full interval again.
                     Console.WriteLine("[SaveService] Error during save operation: " + ex.Message);
+                    _lastSaveTime = DateTime.Now;
                 }
             }
         }
@@ -164,10 +170,12 @@ namespace Backend.Engine.Database
                     Console.WriteLine($"[SaveService] Timer adjusted. Next save in {remainingMinutes:0.0} minutes.");
                 }
 
-                // Cancel and recreate the token to trigger timer reset
-                _intervalChangeTokenSource.Cancel();
-                _intervalChangeTokenSource.Dispose();
+                // Replace, then cancel the old token to trigger timer reset, so the woken loop
+                // links to the new source and never reads the disposed one
+                var oldTokenSource = _intervalChangeTokenSource;
                 _intervalChangeTokenSource = new CancellationTokenSource();
+                oldTokenSource.Cancel();
+                oldTokenSource.Dispose();
             }
         }
 

@@ -100,7 +100,7 @@ public class HardwareFactoryRpi : BackgroundService
             if (coreEnd == -1) coreEnd = lines.Count;
             for (int i = coreIndex + 1; i < coreEnd; i++)
             {
-                if(lines[i].TrimStart().StartsWith("plugins=", StringComparison.OrdinalIgnoreCase))
+                if(lines[i].Contains('=') && lines[i].Split('=')[0].Trim().Equals("plugins", StringComparison.OrdinalIgnoreCase))
                 {
                     // This is a substring check, so any plugin name containing "idle" counts as
                     // present.
@@ -129,7 +129,7 @@ public class HardwareFactoryRpi : BackgroundService
         {
             int idx = -1;
             for (int i = idleStart + 1; i < idleEnd; i++)
-                if (lines[i].TrimStart().StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
+                if (lines[i].Contains('=') && lines[i].Split('=')[0].Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
                 {
                     idx = i; break;
                 }

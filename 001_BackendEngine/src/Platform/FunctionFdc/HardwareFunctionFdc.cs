@@ -28,7 +28,8 @@ public class HardwareFunctionFdc : BackgroundService
     private readonly FdcTestReportService _fdcTestReportService;
     private readonly CancellationTokenSource _intervalChangeTokenSource;
     private bool IsFdc;
-    private CancellationTokenSource? _networkApplyCts;
+    // One pending apply per network topic, so a command supersedes only the one for its own topic
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> _networkApplyCts = new();
     private CancellationTokenSource? _networkVerifyCts;
 
     private const int LedFault = 25; // red LED
@@ -173,7 +174,7 @@ public class HardwareFunctionFdc : BackgroundService
                         _di1 = ProcessDigIn(_di1Function, _di1Raw);
 
                         SendMqttBool("IO/DI1", _di1);
-                        if (_di1Function == DigitalInputFunction.SENSOR_ALARM_NC)
+                        if (_di1Function is DigitalInputFunction.SENSOR_ALARM_NC or DigitalInputFunction.SENSOR_ALARM_NO)
                             SendMqttBool($"Zones/{_di1Zone}/DI1/Alarm", _di1);
                     }
 
@@ -184,7 +185,7 @@ public class HardwareFunctionFdc : BackgroundService
                         _di2 = ProcessDigIn(_di2Function, _di2Raw);
 
                         SendMqttBool("IO/DI2", _di2);
-                        if (_di2Function == DigitalInputFunction.SENSOR_ALARM_NC)
+                        if (_di2Function is DigitalInputFunction.SENSOR_ALARM_NC or DigitalInputFunction.SENSOR_ALARM_NO)
                             SendMqttBool($"Zones/{_di2Zone}/DI2/Alarm", _di2);
                     }
 
@@ -209,6 +210,11 @@ public class HardwareFunctionFdc : BackgroundService
             }
 
 
+            Console.WriteLine("[FunctionFDC] Stopping...");
+        }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        {
+            // A normal stop ends the wait: no error, and the outputs keep their state
             Console.WriteLine("[FunctionFDC] Stopping...");
         }
         catch (Exception ex)
@@ -359,7 +365,7 @@ public class HardwareFunctionFdc : BackgroundService
 
             for (var i = coreStart + 1; i < nextSection; i++)
             {
-                if (!lines[i].TrimStart().StartsWith("plugins=", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!(lines[i].Contains('=') && lines[i].Split('=')[0].Trim().Equals("plugins", StringComparison.OrdinalIgnoreCase))) continue;
                 if (lines[i].Contains("idle")) break;
                 Console.WriteLine("Adding missing plugin: idle");
                 lines[i] = lines[i].TrimEnd() + " idle";
@@ -386,7 +392,7 @@ public class HardwareFunctionFdc : BackgroundService
             int keyLine = -1;
             for (var i = idleStart + 1; i < idleEnd; i++)
             {
-                if (!lines[i].TrimStart().StartsWith(key + "=", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!(lines[i].Contains('=') && lines[i].Split('=')[0].Trim().Equals(key, StringComparison.OrdinalIgnoreCase))) continue;
                 keyLine = i;
                 break;
             }
@@ -682,9 +688,12 @@ public class HardwareFunctionFdc : BackgroundService
 
                 case "Settings/Updates/RunUpdateSystem":
                     Console.WriteLine("[FunctionFDC] Updating system.");
-                    if (!updateService.RunUpdateAsync().Result)
-                        break;
-                    RebootSystem();
+                    // Run apart from the broker's publish path, which would stall every other message meanwhile
+                    _ = Task.Run(async () =>
+                    {
+                        if (await updateService.RunUpdateAsync())
+                            RebootSystem();
+                    });
                     break;
 
                 // Backup
@@ -777,10 +786,14 @@ public class HardwareFunctionFdc : BackgroundService
 
     private void ScheduleNetworkApplyFromCommand(string topic, string payload)
     {
-        _networkApplyCts?.Cancel();
-        _networkApplyCts?.Dispose();
-        _networkApplyCts = new CancellationTokenSource();
-        var token = _networkApplyCts.Token;
+        if (_networkApplyCts.TryRemove(topic, out var pending))
+        {
+            pending.Cancel();
+            pending.Dispose();
+        }
+        var applyCts = new CancellationTokenSource();
+        _networkApplyCts[topic] = applyCts;
+        var token = applyCts.Token;
 
         _ = Task.Run(async () =>
         {
@@ -792,7 +805,7 @@ public class HardwareFunctionFdc : BackgroundService
             }
             catch (OperationCanceledException)
             {
-                // A newer command arrived before the delay elapsed.
+                // A newer command for the same topic arrived before the delay elapsed.
             }
             catch (Exception ex)
             {
@@ -1186,8 +1199,11 @@ public class HardwareFunctionFdc : BackgroundService
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
         mqtt.InterceptingPublishAsync -= HandleMqttMessage;
-        _networkApplyCts?.Cancel();
-        _networkApplyCts?.Dispose();
+        foreach (var pending in _networkApplyCts.Values)
+        {
+            pending.Cancel();
+            pending.Dispose();
+        }
         _networkVerifyCts?.Cancel();
         _networkVerifyCts?.Dispose();
         await _intervalChangeTokenSource.CancelAsync();

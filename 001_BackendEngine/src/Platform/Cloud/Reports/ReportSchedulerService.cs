@@ -67,21 +67,25 @@ public class ReportSchedulerService : BackgroundService
 
     private async Task LoadReportSchedules()
     {
-        foreach (var trigger in _reportTriggers.Values)
+        // One reload at a time, so no reload's triggers are left running undisposed
+        lock (_reportTriggers)
         {
-            trigger.Dispose();
+            foreach (var trigger in _reportTriggers.Values)
+            {
+                trigger.Dispose();
+            }
+            _reportTriggers.Clear();
+
+            if (_repository == null) return;
+
+            var enabledReports = _repository.GetEnabledReports();
+            foreach (var report in enabledReports)
+            {
+                CreateTriggerForReport(report);
+            }
+
+            Console.WriteLine($"[ReportScheduler] Loaded {enabledReports.Count} scheduled reports.");
         }
-        _reportTriggers.Clear();
-
-        if (_repository == null) return;
-
-        var enabledReports = _repository.GetEnabledReports();
-        foreach (var report in enabledReports)
-        {
-            CreateTriggerForReport(report);
-        }
-
-        Console.WriteLine($"[ReportScheduler] Loaded {enabledReports.Count} scheduled reports.");
         await Task.CompletedTask;
     }
 
@@ -401,7 +405,7 @@ public class ReportSchedulerService : BackgroundService
                 Title = request.Title,
                 Description = request.Description,
                 Recipients = recipients,
-                UseTestAttachment = true,
+                UseTestAttachment = false,
                 Attachments = new List<EmailAttachment>
                 {
                     new EmailAttachment

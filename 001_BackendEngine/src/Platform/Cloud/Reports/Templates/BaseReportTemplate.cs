@@ -158,12 +158,13 @@ public abstract class BaseReportTemplate : IReportTemplate, IDocument
     /// </summary>
     protected static void StyleStatusCell(IContainer container, string status)
     {
-        // Matching ignores case. The codes "1" and "2"–"4" map like the named states, and any
-        // other value is grey. status must not be null.
+        // Matching ignores case. The codes "1" and "2"–"4" map like the named states, as do the
+        // zone alarm labels ("Alarm (Sensor)"), and any other value is grey. status must not be null.
         var color = status.ToLower() switch
         {
             "ok" or "online" or "1" => Colors.Green.Darken1,
             "alarm" or "error" or "offline" or "2" or "3" or "4" => Colors.Red.Darken1,
+            var label when label.StartsWith("alarm (") => Colors.Red.Darken1,
             "warning" or "testing" => Colors.Orange.Darken1,
             _ => Colors.Grey.Darken1
         };
