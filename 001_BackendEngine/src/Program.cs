@@ -38,6 +38,9 @@ public class Program
     
     // Load the config dir
     string configDir = LoadConfig.LoadConfigFile();
+    // No app found or selected: nothing to start
+    if (string.IsNullOrEmpty(configDir))
+      return;
 
     // Init app database
     using AppDb db = new AppDb(configDir + "/app.db");

@@ -317,7 +317,7 @@ namespace Shared.Database
                 using var reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
-                    if (MqttTopicFilterComparer.Compare(reader.GetString(0), mqttPattern) == MqttTopicFilterCompareResult.IsMatch)
+                    if (TopicMatchesFilter(reader.GetString(0), mqttPattern))
                         result[reader.GetString(0)] = reader.GetString(1);
                 }
             }
@@ -342,7 +342,7 @@ namespace Shared.Database
                     using var reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
-                        if (MqttTopicFilterComparer.Compare(reader.GetString(0), mqttPattern) == MqttTopicFilterCompareResult.IsMatch)
+                        if (TopicMatchesFilter(reader.GetString(0), mqttPattern))
                             result[reader.GetString(0)] = reader.GetString(1);
                     }
                 }
@@ -365,6 +365,24 @@ namespace Shared.Database
                     _ => s
                 });
             return string.Join("/", parts);
+        }
+
+        /// <summary>
+        /// MQTT filter match, level by level: "+" is any one level, an empty one too, and "#" the
+        /// rest. Example: "Zones/+/Name" matches "Zones/1/Name" and "Zones//Name", not "Zones/1/9/Name".
+        /// </summary>
+        public static bool TopicMatchesFilter(string topic, string filter)
+        {
+            var levels = topic.Split('/');
+            var filterLevels = filter.Split('/');
+            for (int i = 0; i < filterLevels.Length; i++)
+            {
+                if (filterLevels[i] == "#")
+                    return true;
+                if (i >= levels.Length || (filterLevels[i] != "+" && filterLevels[i] != levels[i]))
+                    return false;
+            }
+            return levels.Length == filterLevels.Length;
         }
 
         // Escape GLOB metacharacters in a literal segment ([, ], *, ?) so they match literally.

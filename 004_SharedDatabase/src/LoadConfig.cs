@@ -30,12 +30,11 @@ public static class LoadConfig
         }
 
         // --- Step 2: Discover available instances ---
-        List<string> validInstances = Directory.GetDirectories(appsFolder)
+        List<string> validInstances = (Directory.Exists(appsFolder) ? Directory.GetDirectories(appsFolder) : Array.Empty<string>())
             .Where(folder => File.Exists(Path.Combine(folder, "app.db")))
             .ToList();
 
-        // Only subfolders that contain an app.db count as apps. Directory.GetDirectories throws if
-        // the Apps folder itself is absent.
+        // Only subfolders that contain an app.db count as apps. An absent Apps folder holds none.
         if (validInstances.Count == 0)
         {
             Console.WriteLine("[Loader] No valid apps found. Exiting...");
@@ -64,12 +63,21 @@ public static class LoadConfig
                 Console.WriteLine($"[Loader] {i + 1}. {Path.GetFileName(validInstances[i])}");
 
             int selection;
+            string? input;
             // Repeats until the input parses to a number from 1 to Count. The list is shown
-            // 1-based, so the index below subtracts one.
+            // 1-based, so the index below subtracts one. The end of the input (no console, as for
+            // a service) selects nothing.
             do
             {
                 Console.Write("[Loader] Enter your choice (1 - {0}): ", validInstances.Count);
-            } while (!int.TryParse(Console.ReadLine(), out selection) ||
+                input = Console.ReadLine();
+                if (input == null)
+                {
+                    Console.WriteLine();
+                    Console.WriteLine("[Loader] No input to select an app from. Exiting...");
+                    return string.Empty;
+                }
+            } while (!int.TryParse(input, out selection) ||
                      selection < 1 || selection > validInstances.Count);
 
             selectedInstance = validInstances[selection - 1];

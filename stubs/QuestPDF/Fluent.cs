@@ -6,6 +6,7 @@ namespace QuestPDF.Fluent
     public class Document
     {
         private readonly List<PageDescriptor> _pages = new();
+        private DocumentMetadata? _metadata;
 
         public static Document Create(Action<IDocumentContainer> handler)
         {
@@ -14,11 +15,17 @@ namespace QuestPDF.Fluent
             return document;
         }
 
+        public Document WithMetadata(DocumentMetadata metadata)
+        {
+            _metadata = metadata;
+            return this;
+        }
+
         public void GeneratePdf(Stream stream)
         {
             if (Settings.License is null)
                 throw new InvalidOperationException("QuestPDF: set Settings.License before generating a document.");
-            PdfRenderer.Render(_pages, stream);
+            PdfRenderer.Render(_pages, stream, _metadata);
         }
 
         private sealed class DocumentContainer(List<PageDescriptor> pages) : IDocumentContainer

@@ -295,9 +295,12 @@ namespace QuestPDF.Layout
             if (GlobalFontSettings.FontResolver is null) GlobalFontSettings.FontResolver = new DejaVuFontResolver();
         }
 
-        public static void Render(List<PageDescriptor> descriptors, Stream stream)
+        public static void Render(List<PageDescriptor> descriptors, Stream stream, DocumentMetadata? metadata = null)
         {
             using var document = new PdfDocument();
+            document.Info.Title = metadata?.Title ?? "";
+            document.Info.Author = metadata?.Author ?? "";
+            document.Info.Creator = metadata?.Creator ?? "";
             var scratch = new PdfDocument();
             var ctx = new Ctx { Gfx = XGraphics.FromPdfPage(scratch.AddPage()) };
 

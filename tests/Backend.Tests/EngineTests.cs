@@ -135,14 +135,23 @@ public class EngineTests : IAsyncLifetime
     [Fact]
     public async Task System_status_and_uptime_are_published()
     {
+        // A local time zone other than UTC, as on a device: uptime -s prints the boot time in it.
+        await _host.StopAsync();
+        _host.Environment["TZ"] = "Europe/Stockholm";
+        await _host.StartAsync();
+        var uptime = new System.Diagnostics.ProcessStartInfo("uptime", "-s") { RedirectStandardOutput = true };
+        uptime.Environment["TZ"] = "Europe/Stockholm";
+        var boot = DateTime.ParseExact(System.Diagnostics.Process.Start(uptime)!.StandardOutput.ReadToEnd().Trim(), "yyyy-MM-dd HH:mm:ss", null);
         var client = await _host.ConnectMqttAsync();
         var received = await ProgramHost.CollectAsync(client, "$SYS/#");
         await client.SubscribeAsync("App/Uptime");
         await _host.WaitForAsync(() =>
         {
             lock (received)
-                return received.ContainsKey("App/Uptime") && received.ContainsKey("$SYS/CPU/Cores") && received.ContainsKey("$SYS/AppDb/Version");
+                return received.ContainsKey("App/Uptime") && received.ContainsKey("$SYS/CPU/Cores") && received.ContainsKey("$SYS/AppDb/Version")
+                    && received.GetValueOrDefault("$SYS/OS/BootTime", "") != "";
         }, "system status topics");
+        lock (received) Assert.StartsWith($"{boot:dd.MM.yyyy HH:mm:ss} (UTC+", received["$SYS/OS/BootTime"]);
     }
 
     [Fact]

@@ -85,6 +85,9 @@ public class FdcTests : IAsyncLifetime
     {
         var (client, me) = await ConnectAsync();
         await DamperInZone1Async(client);
+        // A damper of zone 2 that never answers takes no part in zone 1's test.
+        await ProgramHost.PublishAsync(client, "Zones/2/Dev2/Status", "1", retain: true);
+        await ProgramHost.PublishAsync(client, "Devices/Dev2/Settings/DmpAEn", "true", retain: true);
 
         foreach (var (damper, result) in new[] { ("1", "1"), ("4", "4") })
         {
@@ -114,12 +117,19 @@ public class FdcTests : IAsyncLifetime
         var (client, me) = await ConnectAsync();
         await DamperInZone1Async(client);
         await ProgramHost.PublishAsync(client, "Devices/Dev1/DmpA/TestStatus", "0", retain: true);
+        // In alarm mode the test first switches on DO1 (fire alarm of zone 1) for the alarm delay.
+        await ProgramHost.PublishAsync(client, "Zones/1/Mode", "1", retain: true);
+        await ProgramHost.PublishAsync(client, "Zones/1/AlarmDelay", "60", retain: true);
+        await ProgramHost.PublishAsync(client, "IO/DO1Function", "4", retain: true);
+        await ProgramHost.PublishAsync(client, "IO/DO1Zone", "1", retain: true);
 
         await ProgramHost.PublishAsync(client, "Zones/1/TestStatus", "2", retain: true);
-        await _host.WaitForAsync(() => Get("Zones/1/TestStatus") == "3", "the running test");
+        await _host.WaitForAsync(() => Get("IO/DO1") == "true", "DO1 on for the running test");
         await ProgramHost.PublishAsync(client, "Zones/1/TestStatus", "5", retain: true);
-        await Task.Delay(3000);
+        await _host.WaitForAsync(() => Get("IO/DO1") == "false", "DO1 off after the abort");
+        await Task.Delay(2000);
         Assert.Equal("5", Get("Zones/1/TestStatus"));
+        await ProgramHost.PublishAsync(client, "Zones/1/Mode", "0", retain: true);
         await ProgramHost.PublishAsync(client, "FdcReports/GetAll", "1");
         await _host.WaitForAsync(() => Get($"{me}/FdcReports/GetAll_Response") == "[]", "an empty report list");
 

@@ -173,4 +173,16 @@ public class WeeklyTriggerTests
         trigger.Start(new[] { DateTime.Now.DayOfWeek }, TimeSpan.Zero, 2);
         Assert.Equal(DateTime.Today.AddDays(14), trigger.NextRun);
     }
+
+    [Fact]
+    public async Task Started_again_with_no_days_it_stops_the_running_schedule()
+    {
+        int runs = 0;
+        using var trigger = new Backend.Engine.Control.WeeklyTrigger(() => Interlocked.Increment(ref runs));
+        var due = DateTime.Now.AddSeconds(6);
+        trigger.Start(new[] { due.DayOfWeek }, due.TimeOfDay, 1);
+        trigger.Start(Array.Empty<DayOfWeek>(), TimeSpan.Zero, 1);
+        await Task.Delay(9000);
+        Assert.Equal(0, runs);
+    }
 }

@@ -110,15 +110,19 @@ namespace Backend.Engine.Auth
             switch (topic)
             {
                 case "Users/LockoutTimer":
-                    _userLockoutDuration = TimeSpan.Parse(payload);
+                    // A value that does not parse leaves the setting as it was
+                    if (TimeSpan.TryParse(payload, out var lockoutDuration))
+                        _userLockoutDuration = lockoutDuration;
                     break;
 
                 case "Users/TimeWindow":
-                    _userTimeWindow = TimeSpan.Parse(payload);
+                    if (TimeSpan.TryParse(payload, out var timeWindow))
+                        _userTimeWindow = timeWindow;
                     break;
                 
                 case "Users/LoginAttempts":
-                    _userMaxAttepts = int.Parse(payload);
+                    if (int.TryParse(payload, out var maxAttempts))
+                        _userMaxAttepts = maxAttempts;
                     break;
                 default:
                     break;

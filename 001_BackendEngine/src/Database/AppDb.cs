@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Data.Sqlite;
-using MQTTnet;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -193,7 +192,7 @@ namespace Backend.Engine.Database
                             // A later row with the same topic overwrites an earlier one, so each
                             // topic appears once. GLOB lets '+' span levels; the filter check
                             // holds it to one.
-                            if (MqttTopicFilterComparer.Compare(reader.GetString(0), mqttPattern) == MqttTopicFilterCompareResult.IsMatch)
+                            if (Shared.Database.AppDb.TopicMatchesFilter(reader.GetString(0), mqttPattern))
                                 results[reader.GetString(0)] = reader.GetString(1);
                         }
                     }
@@ -221,7 +220,7 @@ namespace Backend.Engine.Database
                         using (var reader = command.ExecuteReader())
                         {
                             while (reader.Read())
-                                if (MqttTopicFilterComparer.Compare(reader.GetString(0), mqttPattern) == MqttTopicFilterCompareResult.IsMatch)
+                                if (Shared.Database.AppDb.TopicMatchesFilter(reader.GetString(0), mqttPattern))
                                     results[reader.GetString(0)] = reader.GetString(1);
                         }
                     }

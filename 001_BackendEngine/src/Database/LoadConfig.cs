@@ -14,8 +14,8 @@ namespace Backend.Engine.Database
         // Base folder for all instances & config
         public static string LoadConfigFile()
         {
-            // Apps sits beside the executable's folder, e.g. bin/../Apps. GetDirectories throws if
-            // this folder does not exist.
+            // Apps sits beside the executable's folder, e.g. bin/../Apps. If this folder does not
+            // exist, there is no app.
             string baseFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "Apps"));
 
             string configPath = Path.Combine(baseFolder, "config.json");
@@ -43,7 +43,7 @@ namespace Backend.Engine.Database
             }
 
             // Find all valid instance folders (must contain app.db)
-            var validInstances = Directory.GetDirectories(baseFolder)
+            var validInstances = (Directory.Exists(baseFolder) ? Directory.GetDirectories(baseFolder) : Array.Empty<string>())
                 .Where(folder => File.Exists(Path.Combine(folder, "app.db")))
                 .ToList();
 
@@ -76,13 +76,21 @@ namespace Backend.Engine.Database
                 }
 
                 int choice;
+                string? input;
                 // Repeats until the input parses as an int within 1..Count. End of input gives
-                // null and keeps the prompt looping.
+                // null, which selects nothing.
                 do
                 {
                     Console.Write($"[Loader] Enter your choice (1 - {validInstances.Count}): ");
+                    input = Console.ReadLine();
+                    if (input == null)
+                    {
+                        Console.WriteLine();
+                        Console.WriteLine("[Loader] No input to select an app from. Exiting...");
+                        return string.Empty;
+                    }
                 }
-                while (!int.TryParse(Console.ReadLine(), out choice) || choice < 1 || choice > validInstances.Count);
+                while (!int.TryParse(input, out choice) || choice < 1 || choice > validInstances.Count);
 
                 // The displayed numbers are 1-based, so subtract one for the list index.
                 selectedApp = validInstances[choice - 1];

@@ -117,5 +117,8 @@ namespace Backend.Engine.Logging
         {
             _originalWriter.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}: ");
         }
+
+        // The base Write(char) writes nothing, and Write(char[]) goes through it
+        public override void Write(char value) => _originalWriter.Write(value);
     }
 }

@@ -151,38 +151,54 @@ public partial class SysStatusService : BackgroundService
 
     private async void PublishMqttDeletion(string interfaceName)
     {
-        // Every retained topic whose name starts with this string is cleared.
-        var baseTopic = "$SYS/Network/" + interfaceName;
-
-        var retained = await _mqttServer.GetRetainedMessagesAsync();
-
-        // Find retained messages for this interface
-        var messagesToClear = retained
-            .Where(m => m.Topic.StartsWith(baseTopic))
-            .Select(m => m.Topic)
-            .ToList();
-
-        // Clear those retained messages
-        foreach (string topic in messagesToClear)
+        // async void: an exception here would end the process, so it is caught and logged
+        try
         {
-            // Empty payload = clears retained message
-            await _mqttServer.InjectApplicationMessage(topic, string.Empty, MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+            // Every retained topic whose name starts with this string is cleared.
+            var baseTopic = "$SYS/Network/" + interfaceName;
+
+            var retained = await _mqttServer.GetRetainedMessagesAsync();
+
+            // Find retained messages for this interface
+            var messagesToClear = retained
+                .Where(m => m.Topic.StartsWith(baseTopic))
+                .Select(m => m.Topic)
+                .ToList();
+
+            // Clear those retained messages
+            foreach (string topic in messagesToClear)
+            {
+                // Empty payload = clears retained message
+                await _mqttServer.InjectApplicationMessage(topic, string.Empty, MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[SysStatusService] PublishMqttDeletion failed: {ex.Message}");
         }
     }
     
     private async void PublishMqttInterface(string interfaceName, ConcurrentDictionary<string, string> networkMetrics)
     {
-        // Publish new/updated data
-        foreach (var (topic, value) in networkMetrics)
+        // async void: an exception here would end the process, so it is caught and logged
+        try
         {
-            // At this point data holds topics for every interface handled so far in this poll, so
-            // this prefix test picks out the ones for this interface.
-            if (topic.StartsWith("$SYS/Network/" + interfaceName))
+            // Publish new/updated data
+            foreach (var (topic, value) in networkMetrics)
             {
-                // These injects do not update _lastMetrics, so the main loop publishes the same
-                // topics once more the first time it sees them.
-                await _mqttServer.InjectApplicationMessage(topic, value, MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                // At this point data holds topics for every interface handled so far in this poll, so
+                // this prefix test picks out the ones for this interface.
+                if (topic.StartsWith("$SYS/Network/" + interfaceName))
+                {
+                    // These injects do not update _lastMetrics, so the main loop publishes the same
+                    // topics once more the first time it sees them.
+                    await _mqttServer.InjectApplicationMessage(topic, value, MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                }
             }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[SysStatusService] PublishMqttInterface failed: {ex.Message}");
         }
     }
     
@@ -416,9 +432,10 @@ public partial class SysStatusService : BackgroundService
                     }
                     else
                     {
-                        // Needs exactly "yyyy-MM-dd HH:mm:ss". Any other shape throws into the
-                        // catch below, which keeps the earlier boot time.
-                        _osBootTimeLocal = DateTime.ParseExact(bootTime.Trim(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal).ToLocalTime();
+                        // Needs exactly "yyyy-MM-dd HH:mm:ss", in local time as uptime -s prints
+                        // it. Any other shape throws into the catch below, which keeps the earlier
+                        // boot time.
+                        _osBootTimeLocal = DateTime.ParseExact(bootTime.Trim(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
                     }
 
                     // The offset is taken at the boot instant rather than now, so a DST change
@@ -596,6 +613,7 @@ public partial class SysStatusService : BackgroundService
                     {
                         reader?.Dispose();
                     }
+                    return;
                 }
 
                 // ✅ Linux
@@ -1044,8 +1062,8 @@ public partial class SysStatusService : BackgroundService
                                     break;
                                 case "CPU max MHz:":
                                     // The MHz value is truncated to an int, so "3600.0000" becomes
-                                    // 3600.
-                                    _cpuMaxClock = double.TryParse(data, out var maxClk) ? (int)maxClk : 0;
+                                    // 3600. lscpu writes a dot, whatever the culture.
+                                    _cpuMaxClock = double.TryParse(data, NumberStyles.Float, CultureInfo.InvariantCulture, out var maxClk) ? (int)maxClk : 0;
                                     break;
                             }
                         }
@@ -1206,7 +1224,7 @@ public partial class SysStatusService : BackgroundService
                     else if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux))
                     {
                         // ✅ Linux: Use `df -B1` (Returns raw bytes, no conversion needed)
-                        var process = new Process();
+                        using var process = new Process();
                         process.StartInfo = new ProcessStartInfo
                         {
                             FileName = "/bin/bash",
@@ -1250,7 +1268,7 @@ public partial class SysStatusService : BackgroundService
                     else if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX))
                     {
                         // ✅ macOS: Use `df -k` (Outputs in **KB**, needs conversion)
-                        var process = new Process();
+                        using var process = new Process();
                         process.StartInfo = new ProcessStartInfo
                         {
                             FileName = "/bin/bash",
@@ -1599,6 +1617,9 @@ public partial class SysStatusService : BackgroundService
         // If the host's shutdown token fires during this wait, Task.Delay throws
         // TaskCanceledException.
         await Task.Delay(1000, cancellationToken);
+
+        // Cancels stoppingToken, which ends the loops and monitors, and waits for ExecuteAsync
+        await base.StopAsync(cancellationToken);
 
         Console.WriteLine("[SysStatusService] Stopped.");
     }

@@ -130,8 +130,8 @@ namespace Backend.Engine.Sys
 
             if (!string.IsNullOrWhiteSpace(info))
             {
-                // takes "0.31.0" from "0.31.0 something"
-                var cleaned = info.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault();
+                // takes "0.31.0" from "0.31.0 something", "0.31.0+build" or "0.31.0-beta", so it parses as a version
+                var cleaned = info.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault()?.Split('+', '-')[0];
                 if (!string.IsNullOrWhiteSpace(cleaned))
                     return cleaned;
             }
@@ -162,7 +162,8 @@ namespace Backend.Engine.Sys
             {
                 try
                 {
-                    Process.Start("chmod", "775 /opt/Backend/Inbox");
+                    using var chmod = Process.Start("chmod", "775 /opt/Backend/Inbox");
+                    chmod.WaitForExit();
                 }
                 catch
                 {
@@ -203,7 +204,7 @@ namespace Backend.Engine.Sys
                 // Make sure UpdaterService can read it
                 try
                 {
-                    var chmod = Process.Start("chmod", $"664 {updatePath}");
+                    using var chmod = Process.Start("chmod", $"664 {updatePath}");
                     await chmod.WaitForExitAsync(cancellationToken);
                 }
                 catch

@@ -31,7 +31,7 @@ namespace Backend.Engine.Platform.FunctionFdc
         public void ListBackupsAsJson()
         {
             // Guards against a second listing that is started while one is already running. The
-            // flag is cleared on both the not-ready path and the success path.
+            // flag is cleared however the listing ends.
             if (listing)
             {
                 Console.WriteLine("Lister is already running");
@@ -45,47 +45,55 @@ namespace Backend.Engine.Platform.FunctionFdc
             while (!mqttServer.IsStarted)
                 Task.Delay(500).Wait();
 
-            string sdCardStatus = GetSdCardState();
-
-            sendSdCardStatus(sdCardStatus);
-
-            // The SD card status is always published. The backup list is only published for a
-            // ready card, so a retained list from an earlier card stays on its topic otherwise.
-            if (!sdCardStatus.Equals("1"))
+            try
             {
-                listing = false;
-                return;
-            }
+                string sdCardStatus = GetSdCardState();
 
-            // Build a list containing filename and file size for all files i /mnt/sdcard/
-            List<BackupInfo> files = new();
+                sendSdCardStatus(sdCardStatus);
 
-            string[] auxFiles = Directory.GetFiles(backupPath, "*.backup");
-
-            foreach (string file in auxFiles)
-            {
-                try
+                // The SD card status is always published. The backup list is only published for a
+                // ready card, so a retained list from an earlier card stays on its topic otherwise.
+                if (!sdCardStatus.Equals("1"))
                 {
-                    FileInfo fi = new FileInfo(file);
+                    listing = false;
+                    return;
+                }
 
-                    files.Add(new BackupInfo
+                // Build a list containing filename and file size for all files i /mnt/sdcard/
+                List<BackupInfo> files = new();
+
+                string[] auxFiles = Directory.GetFiles(backupPath, "*.backup");
+
+                foreach (string file in auxFiles)
+                {
+                    try
                     {
-                        Name = Path.GetFileNameWithoutExtension(fi.Name),
-                        SizeBytes = fi.Length,
-                        TimestampUtc = fi.LastWriteTimeUtc,
-                    });
+                        FileInfo fi = new FileInfo(file);
+
+                        files.Add(new BackupInfo
+                        {
+                            Name = Path.GetFileNameWithoutExtension(fi.Name),
+                            SizeBytes = fi.Length,
+                            TimestampUtc = fi.LastWriteTimeUtc,
+                        });
+                    }
+                    catch
+                    {
+                        // File might be deleted between enumeration and access
+                    }
                 }
-                catch
-                {
-                    // File might be deleted between enumeration and access
-                }
+
+                // Order by timestamp
+                files = files.OrderByDescending(b => b.TimestampUtc).ToList();
+
+                listing = false;
+                sendBackupsList(JsonSerializer.Serialize(files));
             }
-
-            // Order by timestamp
-            files = files.OrderByDescending(b => b.TimestampUtc).ToList();
-
-            listing = false;
-            sendBackupsList(JsonSerializer.Serialize(files));
+            finally
+            {
+                // Also when the card is pulled during the listing and a read throws
+                listing = false;
+            }
         }
 
         /// <summary>
@@ -156,6 +164,11 @@ namespace Backend.Engine.Platform.FunctionFdc
                 };
 
                 AddFilesToZip(files);
+
+                // Finish the zip (its central directory) and close the file before it takes its
+                // final name, so a failure here leaves only the temp file, which is deleted below
+                zip.Dispose();
+                fs.Dispose();
 
                 // Atomically move temp file to final destination
                 File.Move(tempPath, destinationPath, overwrite: false);
@@ -242,8 +255,9 @@ namespace Backend.Engine.Platform.FunctionFdc
         }
 
         /// <summary>
-        /// Example on Linux, where only '/' and '\0' are invalid: "  a/b//c. " becomes "a_b__c"
-        /// after trimming and then "a_b_c" after collapsing. Because truncation to maxLength comes
+        /// Characters invalid on Linux ('/' and '\0') or on the exFAT card (" * : < > ? \ |) become
+        /// '_'. Example: "  a/b//c. " becomes "a_b__c" after trimming and then "a_b_c" after
+        /// collapsing. Because truncation to maxLength comes
         /// last, the result can end in '_', ' ' or '.'.
         /// </summary>
         private static string ToSafeFileName(string input, int maxLength = 64)
@@ -255,7 +269,7 @@ namespace Backend.Engine.Platform.FunctionFdc
             string normalized = input.Normalize(NormalizationForm.FormKC);
 
             // Remove characters illegal on Linux/FAT
-            char[] invalid = Path.GetInvalidFileNameChars();
+            char[] invalid = Path.GetInvalidFileNameChars().Concat("\"*:<>?\\|").ToArray();
 
             StringBuilder sb = new StringBuilder(normalized.Length);
 
@@ -298,9 +312,8 @@ namespace Backend.Engine.Platform.FunctionFdc
             var contents = File.ReadAllText("/sys/block/sda/size").Trim();
             if (contents == "0")
             {
-                // Nothing in this class ever resets unmountNeeded to false, so once a card has
-                // reported state 2 or 3, every later SdCardMounter call on this instance ejects
-                // before it tries to mount.
+                // Once a card has reported state 2 or 3, the next SdCardMounter call ejects it
+                // before it tries to mount, and clears the flag.
                 unmountNeeded = true;
                 return "2"; // SD Card inserted, but empty/no partition.
             }
@@ -425,7 +438,10 @@ namespace Backend.Engine.Platform.FunctionFdc
             error = string.Empty;
 
             if (unmountNeeded)
+            {
                 EjectSdCard();
+                unmountNeeded = false;
+            }
 
             // Without the mount point directory no mount is attempted, and error stays empty.
             if (!Directory.Exists(backupPath))

@@ -202,6 +202,11 @@ namespace Backend.Engine.Platform.FunctionFdc{
       DomainName instanceName,
       CancellationToken ct)
         {
+            // A device that never answers ends the resolve after a while instead of never
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(TimeSpan.FromSeconds(10));
+            ct = timeout.Token;
+
             // 1) Ask for SRV + TXT for the instance name
             // Answers or AdditionalRecords can contain SRV/TXT depending on responder behavior.
             var req = new Makaretu.Dns.Message

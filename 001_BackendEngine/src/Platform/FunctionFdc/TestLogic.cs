@@ -18,7 +18,8 @@ namespace Backend.Engine.Platform.FunctionFdc
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private readonly ConcurrentDictionary<string, WeeklyTrigger> _zoneTriggers = new ConcurrentDictionary<string, WeeklyTrigger>();
 
-        Dictionary<string, string> zoneTests = [];
+        // Concurrent: tests of several zones, and requests for the same zone, run at once
+        ConcurrentDictionary<string, string> zoneTests = new();
 
         // tmp Zone Tests List ------ else a damper of 2 zones can be blocked from one zone while testing the other
 
@@ -36,7 +37,9 @@ namespace Backend.Engine.Platform.FunctionFdc
             string alarmTestStatus = _db.Get("Zones/" + zone + "/TestStatus");
             if (alarmTestStatus.Equals("2"))
             {
-                zoneTests.Add(zone, alarmTestStatus);
+                // A second request for the zone that got here first leaves the test to the first
+                if (!zoneTests.TryAdd(zone, alarmTestStatus))
+                    return;
             }
             else
             {
@@ -87,6 +90,7 @@ namespace Backend.Engine.Platform.FunctionFdc
                 {
                     if (TestAborted(zone))
                     {
+                        ResetLocalOutputs(zone, resetDo1, resetDo2);
                         return;
                     }
 
@@ -103,8 +107,8 @@ namespace Backend.Engine.Platform.FunctionFdc
 
             _mqttServer.InjectApplicationMessage("Zones/" + zone + "/TestStatus", "3", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
 
-            // trigger each actuator
-            Dictionary<string, string> allZonesStatus = _db.GetWithPattern("Zones/+/+/Status");
+            // trigger each actuator of this zone
+            Dictionary<string, string> allZonesStatus = _db.GetWithPattern("Zones/" + zone + "/+/Status");
             List<string> dampersTestStatus = [];
 
             foreach (var kvp in allZonesStatus)
@@ -136,6 +140,7 @@ namespace Backend.Engine.Platform.FunctionFdc
             {
                 if (TestAborted(zone))
                 {
+                    ResetLocalOutputs(zone, resetDo1, resetDo2);
                     return;
                 }
 
@@ -191,6 +196,20 @@ namespace Backend.Engine.Platform.FunctionFdc
             }
 
 
+            ResetLocalOutputs(zone, resetDo1, resetDo2);
+            // update NextTest topic with the next date
+            if (_zoneTriggers.TryGetValue(zone, out var zoneTrigger))
+            {
+                _mqttServer.InjectApplicationMessage("Zones/"+zone+"/NextTest", $"{zoneTrigger.NextRun.DayOfWeek.ToString()} {zoneTrigger.NextRun:dd.MM.yyyy HH:mm}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+            }
+
+            // Removes the test from the ZoneTest Dictionary
+            zoneTests.TryRemove(zone, out _);
+        }
+
+        // Also when a test is aborted, so the outputs it triggered do not stay on
+        private void ResetLocalOutputs(string zone, bool resetDo1, bool resetDo2)
+        {
             // disable local do1
             if (resetDo1)
             {
@@ -205,14 +224,6 @@ namespace Backend.Engine.Platform.FunctionFdc
                 Console.WriteLine("Resetting local DO2 in zone " + zone + ".");
                 _mqttServer.InjectApplicationMessage("IO/DO2", "false", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
             }
-            // update NextTest topic with the next date
-            if (_zoneTriggers.TryGetValue(zone, out var zoneTrigger))
-            {
-                _mqttServer.InjectApplicationMessage("Zones/"+zone+"/NextTest", $"{zoneTrigger.NextRun.DayOfWeek.ToString()} {zoneTrigger.NextRun:dd.MM.yyyy HH:mm}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
-            }
-
-            // Removes the test from the ZoneTest Dictionary
-            zoneTests.Remove(zone);
         }
 
         private void UpdateProgress(string zone, double progress)
@@ -229,7 +240,7 @@ namespace Backend.Engine.Platform.FunctionFdc
             if (alarmTestStatus.Equals("5"))
             {
                 // Aborted
-                zoneTests.Remove(zone);
+                zoneTests.TryRemove(zone, out _);
                 return true;
             }
             return false;
@@ -307,6 +318,12 @@ namespace Backend.Engine.Platform.FunctionFdc
             _mqttServer.InjectApplicationMessage("Zones/"+zone+"/TestStatus", "2", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
 
         }
-        public async ValueTask DisposeAsync() => await _cts.CancelAsync();
+        public async ValueTask DisposeAsync()
+        {
+            await _cts.CancelAsync();
+            // The schedules would otherwise keep starting tests
+            foreach (var trigger in _zoneTriggers.Values)
+                trigger.Dispose();
+        }
     }
 }

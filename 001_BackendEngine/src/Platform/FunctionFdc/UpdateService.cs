@@ -50,12 +50,13 @@ namespace Backend.Engine.Platform.FunctionFdc
             }
 
             isUpdating = true;
-            while (!jp.IsStarted)
-            {
-                await Task.Delay(500, cancellationToken);
-            }
             try
             {
+                // Inside the try, so a cancelled wait clears isUpdating below
+                while (!jp.IsStarted)
+                {
+                    await Task.Delay(500, cancellationToken);
+                }
                 sendDetails("{}");
                 string currentVersion = GetCurrentVersionString();
                 Console.WriteLine($"[UpdateService] Current backend version: {currentVersion}");
@@ -84,8 +85,10 @@ namespace Backend.Engine.Platform.FunctionFdc
                     return;
                 }
 
+                // Only the latest release counts as present; an older one in the inbox is replaced
                 var existingUpdate = ReadExistingUpdateFile();
-                if (existingUpdate != null && UpdateFilesAreAlreadyPresent(existingUpdate))
+                if (existingUpdate != null && existingUpdate.Updates.FirstOrDefault()?.Version == latest.Updates[0].Version
+                    && UpdateFilesAreAlreadyPresent(existingUpdate))
                 {
                     Console.WriteLine($"[UpdateService] Update package already present. No download required.");
                     sendInfo("2");
@@ -147,6 +150,8 @@ namespace Backend.Engine.Platform.FunctionFdc
             catch (Exception ex)
             {
                 Console.WriteLine($"[UpdateService] Error while checking for updates:  {ex}");
+                // A network failure or a malformed latest.json is a remote error, not a stale status
+                sendInfo("7");
                 isUpdating = false;
             }
             

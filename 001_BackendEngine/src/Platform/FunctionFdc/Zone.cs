@@ -113,8 +113,8 @@ public class ZoneLogic
         setDo(zoneId, zoneStatus, DO1);
         setDo(zoneId, zoneStatus, DO2);
 
-        // Only ids 1..100000 get a pulse timestamp.
-        if (deviceId <= 0 || deviceId > 100000)
+        // Only ids 1..100000 get a pulse timestamp, and a deleted device none.
+        if (payload.Length == 0 || deviceId <= 0 || deviceId > 100000)
             return IsValidZone(topic);
         pulseDevices[deviceId] = new DeviceStatus(DateTime.Now);
         return IsValidZone(topic);

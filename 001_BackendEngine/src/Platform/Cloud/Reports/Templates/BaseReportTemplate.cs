@@ -43,6 +43,7 @@ public abstract class BaseReportTemplate : IReportTemplate, IDocument
         using var stream = new MemoryStream();
         Document
             .Create(ComposeDocument)
+            .WithMetadata(GetMetadata())
             .GeneratePdf(stream);
         return stream.ToArray();
     }
