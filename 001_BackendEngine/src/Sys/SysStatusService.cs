@@ -1614,9 +1614,9 @@ public partial class SysStatusService : BackgroundService
         // Signal cancellation
         await _cancellationTokenSource.CancelAsync();
 
-        // If the host's shutdown token fires during this wait, Task.Delay throws
-        // TaskCanceledException.
-        await Task.Delay(1000, cancellationToken);
+        // If the host's shutdown token fires during this wait, the wait ends early; it does not
+        // throw, as an exception here would end the process unhandled.
+        await Task.Delay(1000, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
         // Cancels stoppingToken, which ends the loops and monitors, and waits for ExecuteAsync
         await base.StopAsync(cancellationToken);
