@@ -51,7 +51,8 @@ public class DatabaseTests : IDisposable
             history.SaveChangesToFile();
 
             history.RemoveTopic("Sensors/Old");
-            Until(() => Throws(() => history.GetHistoryData("Sensors/Old", DateTime.MinValue, DateTime.MaxValue)));
+            // The queued drop of its table comes before the queued delete from the index: wait for the index.
+            Until(() => Thrown(() => history.GetHistoryData("Sensors/Old", DateTime.MinValue, DateTime.MaxValue)).Contains("not found in TopicIndex"));
             history.SaveChangesToFile();
         }
 
@@ -89,10 +90,10 @@ public class DatabaseTests : IDisposable
         }
     }
 
-    private static bool Throws(Action action)
+    private static string Thrown(Action action)
     {
-        try { action(); return false; }
-        catch { return true; }
+        try { action(); return ""; }
+        catch (Exception ex) { return ex.Message; }
     }
 
     private static void Until(Func<bool> condition)
