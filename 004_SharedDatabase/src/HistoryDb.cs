@@ -350,10 +350,11 @@ namespace Shared.Database
         {
             try
             {
+                // Made first, from the in-memory schema, so the file has a schema to validate
+                MakeTableExistsInFile(tableName);
+
                 // Validate schema
                 ValidateTableSchema(tableName);
-
-                MakeTableExistsInFile(tableName);
 
                 // Copy rows from in-memory table to file table
                 if (tableName == "TopicIndex")
@@ -429,8 +430,7 @@ namespace Shared.Database
                     SwitchToFileContext();
                     var fileSchema = GetSchema(fileCommand);
 
-                    // No columns: the table is not in the file yet and is made there next
-                    if (fileSchema.Count > 0 && !memorySchema.SequenceEqual(fileSchema))
+                    if (!memorySchema.SequenceEqual(fileSchema))
                     {
                         // Log schema mismatch for debugging
                         Console.WriteLine($"[HistoryDb] Schema mismatch detected for table {tableName}.");
