@@ -161,7 +161,15 @@ public sealed class ProgramHost : IAsyncDisposable
     {
         var login = await Http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "admin" });
         login.EnsureSuccessStatusCode();
-        var token = await Http.GetFromJsonAsync<JsonElement>("/api/auth/token");
+        // The session reaches AppDb through its write queue, which may still be busy with the
+        // retained topics of the start: ask again a few times, fewer than the lockout allows.
+        var response = await Http.GetAsync("/api/auth/token");
+        for (int i = 0; i < 3 && response.StatusCode == HttpStatusCode.Unauthorized; i++)
+        {
+            await Task.Delay(250);
+            response = await Http.GetAsync("/api/auth/token");
+        }
+        var token = await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
         return token.GetProperty("token").GetString()!;
     }
 
