@@ -91,7 +91,7 @@ public class EntraTests : IAsyncLifetime
     {
         var browser = new Browser(email);
         await browser.FollowAsync(App("/api/auth/entra/login"));
-        using var token = await browser.GetAsync(App("/api/auth/token"));
+        using var token = await ProgramHost.TokenOfNewSessionAsync(() => browser.GetAsync(App("/api/auth/token")));
         return (browser, await token.Content.ReadFromJsonAsync<JsonElement>());
     }
     [Fact]

@@ -161,16 +161,25 @@ public sealed class ProgramHost : IAsyncDisposable
     {
         var login = await Http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "admin" });
         login.EnsureSuccessStatusCode();
-        // The session reaches AppDb through its write queue, which may still be busy with the
-        // retained topics of the start: ask again a few times, fewer than the lockout allows.
-        var response = await Http.GetAsync("/api/auth/token");
-        for (int i = 0; i < 3 && response.StatusCode == HttpStatusCode.Unauthorized; i++)
-        {
-            await Task.Delay(250);
-            response = await Http.GetAsync("/api/auth/token");
-        }
+        using var response = await TokenOfNewSessionAsync(() => Http.GetAsync("/api/auth/token"));
         var token = await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
         return token.GetProperty("token").GetString()!;
+    }
+
+    /// <summary>
+    /// GET /api/auth/token right after a sign-in. The new session reaches AppDb through its write
+    /// queue, which may still be busy: on 401 it asks again a few times, fewer than the lockout allows.
+    /// </summary>
+    public static async Task<HttpResponseMessage> TokenOfNewSessionAsync(Func<Task<HttpResponseMessage>> getToken)
+    {
+        var response = await getToken();
+        for (int i = 0; i < 3 && response.StatusCode == HttpStatusCode.Unauthorized; i++)
+        {
+            response.Dispose();
+            await Task.Delay(250);
+            response = await getToken();
+        }
+        return response;
     }
 
     public async Task<IMqttClient> ConnectMqttAsync(string? password = null)
