@@ -167,8 +167,8 @@ app.UseStaticFiles();
 
 app.MapGet("/login", async (HttpContext ctx, string? returnUrl) =>
 {
-    // Only a path on this site: an absolute or protocol-relative address goes to "/"
-    var returnPath = string.IsNullOrWhiteSpace(returnUrl) || !returnUrl.StartsWith('/') || returnUrl.StartsWith("//") || returnUrl.StartsWith("/\\") ? "/" : returnUrl;
+    // Only a local URL on this site (the framework's check); any other address goes to "/"
+    var returnPath = Microsoft.AspNetCore.Http.HttpResults.RedirectHttpResult.IsLocalUrl(returnUrl) ? returnUrl! : "/";
 
     await ctx.ChallengeAsync(OpenIdConnectDefaults.AuthenticationScheme, new AuthenticationProperties
     {

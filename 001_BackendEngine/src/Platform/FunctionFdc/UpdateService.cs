@@ -150,9 +150,10 @@ namespace Backend.Engine.Platform.FunctionFdc
             catch (Exception ex)
             {
                 Console.WriteLine($"[UpdateService] Error while checking for updates:  {ex}");
+                // Cleared first: with the broker not started (a cancelled wait) the publish below throws
+                isUpdating = false;
                 // A network failure or a malformed latest.json is a remote error, not a stale status
                 sendInfo("7");
-                isUpdating = false;
             }
             
         }
