@@ -78,11 +78,6 @@ namespace Shared.Database
 
                     long allowedMemory = availableMemory / 2;
 
-                    if (databaseSizeInBytes <= allowedMemory / 3)
-                    {
-                        fileConnection.BackupDatabase(_memoryConnection);
-                    }
-
                     // Attached before the recent data is loaded, which reads it from the file
                     using (var command = new SqliteCommand("ATTACH DATABASE @FilePath AS file;", _memoryConnection))
                     {
@@ -90,7 +85,11 @@ namespace Shared.Database
                         command.ExecuteNonQuery();
                     }
 
-                    if (databaseSizeInBytes > allowedMemory / 3)
+                    if (databaseSizeInBytes <= allowedMemory / 3)
+                    {
+                        fileConnection.BackupDatabase(_memoryConnection);
+                    }
+                    else
                     {
                         LoadSchemaAndRecentData(fileConnection);
                     }
