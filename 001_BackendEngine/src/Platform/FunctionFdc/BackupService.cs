@@ -55,7 +55,6 @@ namespace Backend.Engine.Platform.FunctionFdc
                 // ready card, so a retained list from an earlier card stays on its topic otherwise.
                 if (!sdCardStatus.Equals("1"))
                 {
-                    listing = false;
                     return;
                 }
 
@@ -86,12 +85,12 @@ namespace Backend.Engine.Platform.FunctionFdc
                 // Order by timestamp
                 files = files.OrderByDescending(b => b.TimestampUtc).ToList();
 
-                listing = false;
                 sendBackupsList(JsonSerializer.Serialize(files));
             }
             finally
             {
-                // Also when the card is pulled during the listing and a read throws
+                // However the listing ends: a card that is not ready, the list sent, or a read
+                // that throws when the card is pulled during the listing
                 listing = false;
             }
         }
