@@ -8,7 +8,7 @@ app=${1:?usage: bash run.sh FireDamperCentral|Factory|Cloud}
 here=$(cd "$(dirname "$0")" && pwd)
 out=${OUT_DIR:-$here/out}
 [ -f "$here/Apps/$app/seed.sql" ] || { echo "no app named $app" >&2; exit 2; }
-dotnet build "$here/001_BackendEngine/Backend.Engine.csproj" -c Release -o "$out/bin" -v q -nologo
+dotnet build "$here/Backend.Engine/Backend.Engine.csproj" -c Release -o "$out/bin" -v q -nologo
 mkdir -p "$out/Apps/$app"
 if [ ! -f "$out/Apps/$app/app.db" ]; then
   python3 -c 'import sqlite3, sys; db = sqlite3.connect(sys.argv[1]); db.executescript(open(sys.argv[2]).read()); db.close()' \
