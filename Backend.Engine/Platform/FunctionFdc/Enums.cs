@@ -1,22 +1,3 @@
-#nullable enable
-
-namespace Backend.Engine.Platform.CertGen {
-    public interface ICertificateSigner {
-        System.Security.Cryptography.X509Certificates.X509Certificate2 CaCertificate { get; }
-        System.Security.Cryptography.X509Certificates.X509Certificate2 Sign(System.Security.Cryptography.X509Certificates.CertificateRequest csr, string commonName, int validYears);
-    }
-    public interface ISerialGenerator {
-        string Allocate();
-    }
-}
-
-namespace Backend.Engine.Platform.Cloud.Reports.Templates {
-    public interface IReportTemplate {
-        string TemplateType { get; }
-        byte[] Generate(Backend.Engine.Platform.Cloud.Reports.ReportData data);
-    }
-}
-
 namespace Backend.Engine.Platform.FunctionFdc {
     /// <summary>
     /// Operating mode for a damper.
