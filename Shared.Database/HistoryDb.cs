@@ -350,7 +350,7 @@ namespace Shared.Database
             try
             {
                 // Made first, from the in-memory schema, so the file has a schema to validate
-                MakeTableExistsInFile(tableName);
+                EnsureTableExistsInFile(tableName);
 
                 // Validate schema
                 ValidateTableSchema(tableName);
@@ -382,7 +382,7 @@ namespace Shared.Database
             }
         }
 
-        private void MakeTableExistsInFile(string tableName)
+        private void EnsureTableExistsInFile(string tableName)
         {
             using (var checkCommand = new SqliteCommand(@"
     SELECT name FROM file.sqlite_master WHERE type='table' AND name=@TableName;", _memoryConnection))
@@ -426,7 +426,7 @@ namespace Shared.Database
 
                 using (var fileCommand = new SqliteCommand($"PRAGMA file.table_info({QuoteIdentifier(tableName)});", _memoryConnection))
                 {
-                    SwitchToFileContext();
+                    EnsureFileAttached();
                     var fileSchema = GetSchema(fileCommand);
 
                     if (!memorySchema.SequenceEqual(fileSchema))
@@ -441,7 +441,7 @@ namespace Shared.Database
             }
         }
 
-        private void SwitchToFileContext()
+        private void EnsureFileAttached()
         {
             using (var command = new SqliteCommand("PRAGMA database_list;", _memoryConnection))
             {

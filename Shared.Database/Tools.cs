@@ -13,11 +13,6 @@ public static class Conversion
         return Encoding.UTF8.GetString(payload);
     }
 
-    public static string PaylodToString(ReadOnlySequence<byte> payload)
-    {
-        return payload.ByteToString();
-    }
-
     /// <summary>
     /// Bytes to gigabytes (1024³), rounded to two places.
     /// </summary>

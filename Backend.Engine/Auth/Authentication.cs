@@ -42,10 +42,10 @@ namespace Backend.Engine.Auth
         public IActionResult Login([FromBody] LoginRequest req)
         {
             // Identify user by ip
-            string ip_adress = HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown";
+            string ipAddress = HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown";
 
             // Check if user is locked
-            if (_securityService.IsUserLockedOut(ip_adress))
+            if (_securityService.IsUserLockedOut(ipAddress))
             {
                 return StatusCode(429, "Too many failed attempts. Try again later.");
             }
@@ -53,13 +53,13 @@ namespace Backend.Engine.Auth
             // go through database
             if (req.Username is not null)
             {
-                string requested_hash = _appDb.GetHashForSubject(req.Username);
+                string requestedHash = _appDb.GetHashForSubject(req.Username);
                 
                 // If request password does not return the same hash as identified. Throw error
-                if (req.Password is null || requested_hash == "" || !Shared.Database.AppDb.VerifyPassword(req.Password, requested_hash))
+                if (req.Password is null || requestedHash == "" || !Shared.Database.AppDb.VerifyPassword(req.Password, requestedHash))
                 {
                     Response.Cookies.Append("AuthSession", "remove", GiveExpiredCookieOptions());
-                    _securityService.UserRegisterFailure(ip_adress); // Register Failures only!
+                    _securityService.UserRegisterFailure(ipAddress); // Register Failures only!
                     
                     return Unauthorized("Invalid credentials");
                 }
@@ -68,16 +68,16 @@ namespace Backend.Engine.Auth
             else 
             {
                 Response.Cookies.Append("AuthSession", "remove", GiveExpiredCookieOptions());
-                _securityService.UserRegisterFailure(ip_adress); // Register Failures only!
+                _securityService.UserRegisterFailure(ipAddress); // Register Failures only!
                 
                 return Unauthorized("Invalid request");
             }
 
             // Create session id
-            var session_id = Guid.NewGuid().ToString();
+            var sessionId = Guid.NewGuid().ToString();
 
             // Send cookie to client
-            Response.Cookies.Append("AuthSession", session_id, new CookieOptions
+            Response.Cookies.Append("AuthSession", sessionId, new CookieOptions
             {
                 HttpOnly = true,
                 Secure = Request.IsHttps,
@@ -86,10 +86,10 @@ namespace Backend.Engine.Auth
             });
 
             // Create Session over 1 year, database entry
-            _appDb.StoreSession(session_id, req.Username, DateTime.UtcNow.AddYears(1));
+            _appDb.StoreSession(sessionId, req.Username, DateTime.UtcNow.AddYears(1));
 
             // Assert & clear for the given IP for success
-            _securityService.UserRegisterSuccess(ip_adress);
+            _securityService.UserRegisterSuccess(ipAddress);
 
             return Ok();
         }
@@ -108,10 +108,10 @@ namespace Backend.Engine.Auth
         [HttpGet("token")]
         public IActionResult GetToken()
         {
-            string ip_adress = HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown";
+            string ipAddress = HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown";
 
             // Check if user is locked
-            if (_securityService.IsUserLockedOut(ip_adress))
+            if (_securityService.IsUserLockedOut(ipAddress))
             {
                 return StatusCode(429, "Too many failed attempts. Try again later.");
             }
@@ -126,7 +126,7 @@ namespace Backend.Engine.Auth
 
             if (userId is null)
             {
-                _securityService.UserRegisterFailure(ip_adress);
+                _securityService.UserRegisterFailure(ipAddress);
                 return Unauthorized();
             }
 
@@ -150,7 +150,7 @@ namespace Backend.Engine.Auth
             // Generate JWT token
             string token = GenerateJwtToken(userId, sessionId);
 
-            _securityService.UserRegisterSuccess(ip_adress);
+            _securityService.UserRegisterSuccess(ipAddress);
             
             return Ok(new {
                 token = token,

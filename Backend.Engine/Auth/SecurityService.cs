@@ -17,12 +17,12 @@ namespace Backend.Engine.Auth
         private readonly MqttServer _mqttServer = default!;
         private readonly AppDb _appDb = default!;
 
-        // Create tracking Dictionary: Tracks attempts and lockout status by IP adress
+        // Create tracking Dictionary: Tracks attempts and lockout status by IP address
         private readonly ConcurrentDictionary<string, AttemptInfo> _ipFailures  = new();
 
         // Set defaults
         private TimeSpan _userTimeWindow = TimeSpan.FromMinutes(5);
-        private int _userMaxAttepts = 5;
+        private int _userMaxAttempts = 5;
         private TimeSpan _userLockoutDuration = TimeSpan.FromMinutes(30);
 
         public SecurityService() {
@@ -86,7 +86,7 @@ namespace Backend.Engine.Auth
                 info.FailTimestamps.Add(now);
 
                 // Trigger lockout
-                if (info.FailTimestamps.Count >= _userMaxAttepts)
+                if (info.FailTimestamps.Count >= _userMaxAttempts)
                 {
                     info.LockoutUntil = now + _userLockoutDuration;
                     info.FailTimestamps.Clear();
@@ -105,7 +105,7 @@ namespace Backend.Engine.Auth
         {   
             var topic = eventArgs.ApplicationMessage.Topic;
             
-            var payload = Conversion.PaylodToString(eventArgs.ApplicationMessage.Payload);
+            var payload = eventArgs.ApplicationMessage.Payload.ByteToString();
             
             switch (topic)
             {
@@ -122,7 +122,7 @@ namespace Backend.Engine.Auth
                 
                 case "Users/LoginAttempts":
                     if (int.TryParse(payload, out var maxAttempts))
-                        _userMaxAttepts = maxAttempts;
+                        _userMaxAttempts = maxAttempts;
                     break;
                 default:
                     break;

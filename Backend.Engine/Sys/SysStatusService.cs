@@ -687,10 +687,10 @@ public partial class SysStatusService : BackgroundService
                             if (string.IsNullOrWhiteSpace(line))
                                 continue;
 
-                            // MyRegex needs a decimal point in each percentage, so a line printed
+                            // CpuUsageRegex needs a decimal point in each percentage, so a line printed
                             // with whole numbers is skipped. Example: 5.12 user plus 3.40 sys
                             // gives 8.52, shown as "9%".
-                            var match = MyRegex().Match(line);
+                            var match = CpuUsageRegex().Match(line);
                             if (match.Success)
                             {
                                 double user = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
@@ -1629,5 +1629,5 @@ public partial class SysStatusService : BackgroundService
     /// are used.
     /// </summary>
     [System.Text.RegularExpressions.GeneratedRegex(@"(\d+\.\d+)% user, (\d+\.\d+)% sys, (\d+\.\d+)% idle")]
-    private static partial System.Text.RegularExpressions.Regex MyRegex();
+    private static partial System.Text.RegularExpressions.Regex CpuUsageRegex();
 }

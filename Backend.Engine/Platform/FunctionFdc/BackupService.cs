@@ -495,22 +495,22 @@ namespace Backend.Engine.Platform.FunctionFdc
         public static void DeleteBackup(string file)
         {
             string backupDir = Path.GetFullPath("/mnt/sdcard/");
-            string delteteBackup = Path.GetFullPath(Path.Combine(backupDir, file + ".backup"));
+            string backupFile = Path.GetFullPath(Path.Combine(backupDir, file + ".backup"));
             // backupDir ends in "/", so "/mnt/sdcard2/x" cannot pass this prefix test. A name like
             // "../etc/x" resolves outside the directory and is refused.
-            if (!delteteBackup.StartsWith(backupDir, StringComparison.Ordinal))
+            if (!backupFile.StartsWith(backupDir, StringComparison.Ordinal))
             {
                 Console.WriteLine("[BackupService] Backup file " + file + " is not inside " + backupDir + ".");
                 return;
             }
-            if (System.IO.File.Exists(delteteBackup))
+            if (System.IO.File.Exists(backupFile))
             {
-                File.Delete(delteteBackup);
-                Console.WriteLine("[BackupService] Backup file " + delteteBackup + " deleted successfully.");
+                File.Delete(backupFile);
+                Console.WriteLine("[BackupService] Backup file " + backupFile + " deleted successfully.");
             }
             else
             {
-                Console.WriteLine("[BackupService] Backup file " + delteteBackup + " not found.");
+                Console.WriteLine("[BackupService] Backup file " + backupFile + " not found.");
             }
         }
 

@@ -25,7 +25,7 @@ namespace Backend.Engine.Platform.FunctionFdc
     public class UpdateService
     {
 
-        private MqttServer jp;
+        private MqttServer mqtt;
 
         // UPDATE_SERVER_URL (ending in "/") points at another update server, e.g. a stand-in.
         private static readonly string BaseDownloadUrl = Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "https://static.vendor.example/FUN1500/";
@@ -37,7 +37,7 @@ namespace Backend.Engine.Platform.FunctionFdc
         private bool isUpdating;
         public UpdateService(MqttServer mqttServer)
         {
-            jp = mqttServer;
+            mqtt = mqttServer;
             httpClient = new HttpClient();
         }
 
@@ -53,7 +53,7 @@ namespace Backend.Engine.Platform.FunctionFdc
             try
             {
                 // Inside the try, so a cancelled wait clears isUpdating below
-                while (!jp.IsStarted)
+                while (!mqtt.IsStarted)
                 {
                     await Task.Delay(500, cancellationToken);
                 }
@@ -296,12 +296,12 @@ namespace Backend.Engine.Platform.FunctionFdc
 
         private void sendInfo(string payload)
         {
-            jp.InjectApplicationMessage("Settings/Updates/Status", 
+            mqtt.InjectApplicationMessage("Settings/Updates/Status", 
                 payload,MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
         }
         private void sendDetails(string payload)
         {
-            jp.InjectApplicationMessage("Settings/Updates/Details",
+            mqtt.InjectApplicationMessage("Settings/Updates/Details",
                 payload, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
         }  
 

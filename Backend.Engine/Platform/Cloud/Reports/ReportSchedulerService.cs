@@ -213,7 +213,7 @@ public class ReportSchedulerService : BackgroundService
     private Task HandleMqttMessage(InterceptingPublishEventArgs eventArgs)
     {
         var topic = eventArgs.ApplicationMessage.Topic;
-        var payload = Shared.Tools.Conversion.PaylodToString(eventArgs.ApplicationMessage.Payload);
+        var payload = Shared.Tools.Conversion.ByteToString(eventArgs.ApplicationMessage.Payload);
 
         if (topic == "Reports/Reload")
         {
