@@ -122,8 +122,6 @@ public class Program
               // Add the custom event handler for domain-based user registration
               options.Events.OnTokenValidated = async context =>
               {
-                  var appDb = db;
-
                   string? oid = context.Principal?.FindFirst(ClaimTypes.NameIdentifier)?.Value;
                   string? email = context.Principal?.FindFirst("preferred_username")?.Value
                                 ?? context.Principal?.FindFirst(ClaimTypes.Email)?.Value;
@@ -143,23 +141,23 @@ public class Program
                       return;
                   }
 
-                  var existingUser = appDb.GetEntraUser(oid);
+                  var existingUser = db.GetEntraUser(oid);
 
                   string role, status;
                   if (existingUser != null)
                   {
-                      appDb.UpdateEntraUserLogin(oid);
+                      db.UpdateEntraUserLogin(oid);
                       status = existingUser.Status;
                       role   = existingUser.Role;
                       Console.WriteLine($"[EntraAuth] Returning user '{email}' (status: {status})");
                   }
                   else
                   {
-                      int domainId   = appDb.GetOrCreateDomain(domain);
-                      bool isFirst   = !appDb.DomainHasUsers(domainId);
+                      int domainId   = db.GetOrCreateDomain(domain);
+                      bool isFirst   = !db.DomainHasUsers(domainId);
                       role           = isFirst ? "admin" : "member";
                       status         = isFirst ? "active" : "pending";
-                      appDb.CreateEntraUser(oid, email, name, domainId, role, status);
+                      db.CreateEntraUser(oid, email, name, domainId, role, status);
                       Console.WriteLine($"[EntraAuth] New user '{email}' registered (domain: {domain}, role: {role}, status: {status})");
                   }
 
@@ -177,7 +175,7 @@ public class Program
 
                   // Store the session in the database
                   string tokenData = $"entra:{email}:{status}";
-                  appDb.StoreSession(sessionToken, tokenData, DateTime.UtcNow.AddYears(1));
+                  db.StoreSession(sessionToken, tokenData, DateTime.UtcNow.AddYears(1));
 
                   await Task.CompletedTask;
               };
@@ -249,7 +247,7 @@ public class Program
         kestrelOptions.ListenAnyIP(8080);
       }
 
-      Console.WriteLine($"[App] Using MQTT Port {1883}");
+      Console.WriteLine("[App] Using MQTT Port 1883");
       // Static MQTT port
       kestrelOptions.ListenAnyIP(1883, listenOptions =>
       {

@@ -96,7 +96,7 @@ namespace BacnetDriver
                                 // points never show the same value at once. The swing is ±100,
                                 // inside the ±200 limits set below. For example, instance 50 at
                                 // sinusValue 1000 gives 100·sin(1.05) ≈ 86.7.
-                                ai.internal_PROP_PRESENT_VALUE = 100d * Math.Sin(0.001 * (sinusValue + (long)ai.m_PROP_OBJECT_IDENTIFIER.instance));
+                                ai.internal_PROP_PRESENT_VALUE = 100d * Math.Sin(0.001 * (sinusValue + ai.m_PROP_OBJECT_IDENTIFIER.instance));
                                 // The topic has a space between the object name and its instance
                                 // number, for example "Bacnet/AI_xxxxxxxx 7".
                                 mqtt.InjectApplicationMessage($"Bacnet/{ai.m_PROP_OBJECT_NAME} {ai.m_PROP_OBJECT_IDENTIFIER.instance}", $"{ai.internal_PROP_PRESENT_VALUE:0.0} {ai.m_PROP_UNITS.GetUnit<BacnetUnits>()}");
@@ -242,7 +242,7 @@ namespace BacnetDriver
                 {
                     // The value is i·sin(100·i), truncated to int, so its amplitude grows with i
                     // up to about ±299.
-                    trend0.AddValue(((int)(i * Math.Sin(((float)i) / 0.01))), time, 0);
+                    trend0.AddValue((int)(i * Math.Sin(i / 0.01)), time, 0);
                 }
             }
 
@@ -306,7 +306,7 @@ namespace BacnetDriver
 
             // .NET counts days from Sunday = 0, and this converts to a Monday-first index:
             // Sunday→6, Monday→0, Saturday→5. The entry starts 10 s from now with value 900.
-            schedule.AddSchedule((int)DateTime.Now.DayOfWeek == 0 ? 6 : (int)DateTime.Now.DayOfWeek - 1, DateTime.Now.AddSeconds(10), 900);
+            schedule.AddSchedule(DateTime.Now.DayOfWeek == DayOfWeek.Sunday ? 6 : (int)DateTime.Now.DayOfWeek - 1, DateTime.Now.AddSeconds(10), 900);
             schedule.PROP_OUT_OF_SERVICE = false;
 
             // Add a calendar

@@ -40,11 +40,8 @@ namespace Shared.Database
         // Worker method to process the queue
         private void QueryWorker()
         {
-            foreach (var item in _queryQueue.GetConsumingEnumerable(_cancellationTokenSource.Token))
+            foreach (var (query, parameters) in _queryQueue.GetConsumingEnumerable(_cancellationTokenSource.Token))
             {
-                var query = item.Query;
-                var parameters = item.Parameters;
-
                 try
                 {
                     ExecuteNonQuery(query, parameters);
@@ -331,17 +328,12 @@ namespace Shared.Database
         {
             lock (_dbLock)
             {
-                var startTime = DateTime.UtcNow;
-
                 // Get all tables except FileDbIndex
                 var tables = GetTableNames(_memoryConnection);
                 foreach (var tableName in tables.Where(tableName => tableName != "FileDbIndex"))
                 {
                     SyncTable(tableName);
                 }
-
-                var endTime = DateTime.UtcNow;
-                var elapsed = endTime - startTime;
             }
         }
 

@@ -34,7 +34,7 @@ namespace Backend.Engine.Control
         public void Start(IEnumerable<DayOfWeek> days, TimeSpan timeOfDay, int weeksInterval = 1)
         {
             var dayArray = days as DayOfWeek[] ?? days.ToArray();
-            if (weeksInterval < 1 ||dayArray.ToArray().Length == 0)
+            if (weeksInterval < 1 || dayArray.Length == 0)
             {
                 Console.WriteLine("Trigger disabled");
                 // A schedule already running is stopped, so it does not keep firing

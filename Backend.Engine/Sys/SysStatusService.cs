@@ -913,8 +913,8 @@ public partial class SysStatusService : BackgroundService
                             ulong usedMemory = totalMemory - freeMemory;
 
                             // ✅ Convert to formatted values
-                            _ramFree = $"{Conversion.BytesToGb((double)freeMemory):F1} GB";
-                            _ramUsed = $"{(double)usedMemory / (double)totalMemory * 100:F0}%"; // **Clean format "54%"**
+                            _ramFree = $"{Conversion.BytesToGb(freeMemory):F1} GB";
+                            _ramUsed = $"{(double)usedMemory / totalMemory * 100:F0}%"; // **Clean format "54%"**
 
                             pages.Clear(); // Reset for the next output cycle
                         }
@@ -1219,7 +1219,7 @@ public partial class SysStatusService : BackgroundService
                         _diskFreeSpace = $"{freeSpaceGb} GB";
                         _diskTotalSpace = $"{totalSpaceGb} GB";
                         // Example: 100 total and 25 free give (100 - 25) / 100 * 100 = "75%".
-                        _diskUsed = $"{(double)(totalSpaceGb - freeSpaceGb) / totalSpaceGb * 100:F0}%";
+                        _diskUsed = $"{(totalSpaceGb - freeSpaceGb) / totalSpaceGb * 100:F0}%";
                     }
                     else if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux))
                     {
@@ -1261,7 +1261,7 @@ public partial class SysStatusService : BackgroundService
                                 var totalSpaceGb = Conversion.BytesToGb(totalSpaceBytes);
                                 _diskFreeSpace = $"{freeSpaceGb} GB";
                                 _diskTotalSpace = $"{totalSpaceGb} GB";
-                                _diskUsed = $"{(double)(totalSpaceGb - freeSpaceGb) / totalSpaceGb * 100:F0}%";
+                                _diskUsed = $"{(totalSpaceGb - freeSpaceGb) / totalSpaceGb * 100:F0}%";
                             }
                         }
                     }
@@ -1299,7 +1299,7 @@ public partial class SysStatusService : BackgroundService
                                 var totalSpaceGb = Conversion.BytesToGb(totalSpaceBytes);
                                 _diskFreeSpace = $"{freeSpaceGb} GB";
                                 _diskTotalSpace = $"{totalSpaceGb} GB";
-                                _diskUsed = $"{(double)(totalSpaceGb - freeSpaceGb) / totalSpaceGb * 100:F0}%";
+                                _diskUsed = $"{(totalSpaceGb - freeSpaceGb) / totalSpaceGb * 100:F0}%";
                             }
                         }
                     }

@@ -162,7 +162,7 @@ namespace Backend.Engine.Sys
             {
                 try
                 {
-                    using var chmod = Process.Start("chmod", "775 /opt/Backend/Inbox");
+                    using var chmod = Process.Start("chmod", $"775 {InboxDir}");
                     chmod.WaitForExit();
                 }
                 catch

@@ -429,7 +429,7 @@ namespace Backend.Engine.Platform.FunctionFdc
         public void EjectSdCard()
         {
             // The script's message is discarded, so a failed eject is not visible to callers.
-            RunSudo("/usr/local/sbin/eject_sdcard.sh", out var _);
+            RunSudo("/usr/local/sbin/eject_sdcard.sh", out _);
         }
 
         private void SdCardMounter(out string error)
@@ -466,7 +466,7 @@ namespace Backend.Engine.Platform.FunctionFdc
         {
             UpdateService.EnsureInboxDirectory();
 
-            string restoreFile = Path.Combine("/opt/Backend/Inbox", "RESTORE_BACKUP");
+            string restoreFile = Path.Combine(UpdateService.InboxDir, "RESTORE_BACKUP");
 
             // Only one pending restore exists at a time, and a new request replaces the old one.
             // The ".backup" extension is added here, so callers pass the bare name.
@@ -503,7 +503,7 @@ namespace Backend.Engine.Platform.FunctionFdc
                 Console.WriteLine("[BackupService] Backup file " + file + " is not inside " + backupDir + ".");
                 return;
             }
-            if (System.IO.File.Exists(backupFile))
+            if (File.Exists(backupFile))
             {
                 File.Delete(backupFile);
                 Console.WriteLine("[BackupService] Backup file " + backupFile + " deleted successfully.");

@@ -221,12 +221,12 @@ public class HardwareFunctionFdc : BackgroundService
         {
             Console.WriteLine("[FunctionFDC] Error: " + ex);
 
-            var dO1FunctionParsed = int.TryParse(db.Get("IO/DO1Function"), out var tmp);
-            if ((DigitalOutputFunctionEnum)tmp == DigitalOutputFunctionEnum.INTERNAL_FAULT)
+            int.TryParse(db.Get("IO/DO1Function"), out var do1Function);
+            if ((DigitalOutputFunctionEnum)do1Function == DigitalOutputFunctionEnum.INTERNAL_FAULT)
                 mqtt.InjectApplicationMessage("IO/DO1", "true", MqttQualityOfServiceLevel.AtMostOnce, true);
 
-            var dO2FunctionParsed = int.TryParse(db.Get("IO/DO2Function"), out var tmp2);
-            if ((DigitalOutputFunctionEnum)tmp2 == DigitalOutputFunctionEnum.INTERNAL_FAULT)
+            int.TryParse(db.Get("IO/DO2Function"), out var do2Function);
+            if ((DigitalOutputFunctionEnum)do2Function == DigitalOutputFunctionEnum.INTERNAL_FAULT)
                 mqtt.InjectApplicationMessage("IO/DO2", "true", MqttQualityOfServiceLevel.AtMostOnce, true);
         }
     }
@@ -237,14 +237,14 @@ public class HardwareFunctionFdc : BackgroundService
         foreach (var zone in zones)
         {
             Console.WriteLine($"Initializing zone {zone.Value}");
-            mqtt.InjectApplicationMessage(zone.Key.Replace("Name", "Status") ?? "", "1", MqttQualityOfServiceLevel.AtMostOnce, true);
+            mqtt.InjectApplicationMessage(zone.Key.Replace("Name", "Status"), "1", MqttQualityOfServiceLevel.AtMostOnce, true);
         }
 
         var devices = db.GetWithPattern("Zones/+/+/Status");
         Console.WriteLine($"Initializing devices");
         foreach (var device in devices)
         {
-            mqtt.InjectApplicationMessage(device.Key ?? "", "1", MqttQualityOfServiceLevel.AtMostOnce, true);
+            mqtt.InjectApplicationMessage(device.Key, "1", MqttQualityOfServiceLevel.AtMostOnce, true);
         }
     }
 
@@ -252,10 +252,7 @@ public class HardwareFunctionFdc : BackgroundService
     // it will then be overwritten
     private void DeviceHealthUpdate(KeyValuePair<int, DeviceStatus> device)
     {
-        DateTime dateTime;
-        dateTime = device.Value.Timestamp;
-        dateTime = dateTime.AddSeconds(30);
-        if (dateTime < DateTime.Now)
+        if (device.Value.Timestamp.AddSeconds(30) < DateTime.Now)
         {
             device.Value.Init = false;
             device.Value.Timestamp = DateTime.Now;
@@ -762,19 +759,19 @@ public class HardwareFunctionFdc : BackgroundService
 
     private static void CreateFactoryResetFlag()
     {
-        var flagPath = Path.Combine("/opt/Backend/Inbox", "FACTORYRESET");
+        var flagPath = Path.Combine(UpdateService.InboxDir, "FACTORYRESET");
 
         try
         {
-            if (!Directory.Exists("/opt/Backend/Inbox"))
-                Directory.CreateDirectory("/opt/Backend/Inbox");
+            if (!Directory.Exists(UpdateService.InboxDir))
+                Directory.CreateDirectory(UpdateService.InboxDir);
 
             using (File.Create(flagPath))
             {
             } // create or truncate the file
 
-            RunCommand("chown", "-R _vb:_vb /opt/Backend/Inbox");
-            RunCommand("chmod", "-R 775 /opt/Backend/Inbox");
+            RunCommand("chown", $"-R _vb:_vb {UpdateService.InboxDir}");
+            RunCommand("chmod", $"-R 775 {UpdateService.InboxDir}");
 
             Console.WriteLine("Factory reset flag created.");
         }
@@ -1111,7 +1108,7 @@ public class HardwareFunctionFdc : BackgroundService
             return TryRunSudoScript(ConfigureDhcpServerScript, interfaceName, dhcpState);
         }
 
-        Console.WriteLine("[FunctionFDC] Script not found: /usr/local/sbin/configure_dhcp_server.sh");
+        Console.WriteLine($"[FunctionFDC] Script not found: {ConfigureDhcpServerScript}");
         return false;
     }
 

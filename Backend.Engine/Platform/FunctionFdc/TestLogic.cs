@@ -119,13 +119,11 @@ namespace Backend.Engine.Platform.FunctionFdc
                     string serial = splits[2];
                     if (_db.Get("Devices/"+serial+"/Settings/DmpAEn").Equals("true"))
                     {
-                        string tmp = "Devices/" + serial + "/DmpA/TestStatus";
-                        dampersTestStatus.Add(tmp);
+                        dampersTestStatus.Add("Devices/" + serial + "/DmpA/TestStatus");
                     }
                     if (_db.Get("Devices/" + serial + "/Settings/DmpBEn").Equals("true"))
                     {
-                        string tmp = "Devices/" + serial + "/DmpB/TestStatus";
-                        dampersTestStatus.Add(tmp);
+                        dampersTestStatus.Add("Devices/" + serial + "/DmpB/TestStatus");
                     }
                     
                 }
@@ -200,7 +198,7 @@ namespace Backend.Engine.Platform.FunctionFdc
             // update NextTest topic with the next date
             if (_zoneTriggers.TryGetValue(zone, out var zoneTrigger))
             {
-                _mqttServer.InjectApplicationMessage("Zones/"+zone+"/NextTest", $"{zoneTrigger.NextRun.DayOfWeek.ToString()} {zoneTrigger.NextRun:dd.MM.yyyy HH:mm}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                _mqttServer.InjectApplicationMessage("Zones/"+zone+"/NextTest", $"{zoneTrigger.NextRun.DayOfWeek} {zoneTrigger.NextRun:dd.MM.yyyy HH:mm}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
             }
 
             // Removes the test from the ZoneTest Dictionary
@@ -300,7 +298,7 @@ namespace Backend.Engine.Platform.FunctionFdc
                     {
                         weeklyTrigger.Start(daysList, new TimeSpan(hours, minutes, 0), weeks);
 
-                        _mqttServer.InjectApplicationMessage("Zones/" + zone + "/NextTest", $"{weeklyTrigger.NextRun.DayOfWeek.ToString()} {weeklyTrigger.NextRun:dd.MM.yyyy HH:mm}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
+                        _mqttServer.InjectApplicationMessage("Zones/" + zone + "/NextTest", $"{weeklyTrigger.NextRun.DayOfWeek} {weeklyTrigger.NextRun:dd.MM.yyyy HH:mm}", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce, retain: true);
                         _ = _zoneTriggers.TryAdd(zone, weeklyTrigger);
 
                         Console.WriteLine($"Zone:{zone} Weeks:{weeksRaw} Days:{daysRaw} Hours:{hoursRaw} Minutes:{minutesRaw}");

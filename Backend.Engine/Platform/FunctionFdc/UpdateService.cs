@@ -357,7 +357,7 @@ namespace Backend.Engine.Platform.FunctionFdc
                 // Changes Permissions to not cause any problems with passwort required later
                 try
                 {
-                    Process.Start("chmod", "775 /opt/Backend/Inbox");
+                    Process.Start("chmod", "775 " + InboxDir);
                 }
                 catch
                 {
